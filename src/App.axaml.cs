@@ -76,6 +76,8 @@ public class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+        // Pinceaux, espacements et styles communs (les fabriques n'utilisent pas le fournisseur de services)
+        Styles.Add(CompiledAvaloniaXaml.AppStyles.Create(null!));
     }
 
     /// <summary>
@@ -603,7 +605,7 @@ public class App : Application
             };
             return new AuthService(
                 databaseService: sp.GetRequiredService<IDatabaseService>(),
-                security: sp.GetRequiredService<ISecurityService>(),
+                securityService: sp.GetRequiredService<ISecurityService>(),
                 jwtManager: sp.GetRequiredService<IJwtManager>(),
                 migrationService: sp.GetRequiredService<IMigrationService>(),
                 secureStorage: sp.GetRequiredService<ISecureStorage>(),

@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jalrarix.Core;
 using Jalrarix.Models.Domain;
-using Jalrarix.Services.Implementations;
+using Jalrarix.Services.Data;
 using Jalrarix.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

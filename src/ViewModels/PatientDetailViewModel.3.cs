@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using Jalrarix.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Jalrarix.Models.Database;
 using Jalrarix.Services.Interfaces;
 using Jalrarix.Services.Database;
 using QuestPDF.Fluent;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
 using Jalrarix.Core;
-using Jalrarix.Extensions;
 using Jalrarix.Models.Domain;
 using Jalrarix.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;

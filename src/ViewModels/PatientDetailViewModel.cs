@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml.Packaging;
 using Jalrarix.Core;
 using Jalrarix.Models.Domain;
-using Jalrarix.Services.Implementations;
+using Jalrarix.Services.Data;
 using Jalrarix.Services.Interfaces;
 using Microsoft.Extensions.Logging;
 

@@ -4,6 +4,7 @@ using Jalrarix.Services.Interfaces;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using System.Data;
+using SqlCipherExport;
 
 namespace Jalrarix.Services.Database;
 
@@ -113,6 +114,7 @@ public class DatabaseService : IDatabaseService, IDisposable
 
         // Ouvrir avec retry
         await OpenConnectionWithRetryAsync();
+        _connection.AddSqlCipherExport();
 
         // Configurer Dapper pour utiliser des chaînes au lieu de BLOBs (pour SQLCipher)
         // Utiliser un verrou pour éviter les appels multiples concurrents

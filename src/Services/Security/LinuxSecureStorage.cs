@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Jalrarix.Services.Interfaces;
 
@@ -5,48 +8,121 @@ namespace Jalrarix.Services.Security;
 
 /// <summary>
 /// Stockage sécurisé pour Linux
-/// Actuellement non implémenté
+/// Secrets rangés dans le Secret Service (libsecret) via secret-tool, attributs service=Jalrarix et key=<clé>
 /// </summary>
 public class LinuxSecureStorage : ISecureStorage
 {
-    public Task StoreAsync(string key, string value)
+    public async Task StoreAsync(string key, string value)
     {
-        throw new NotImplementedException(
-            "Linux secure storage n'est pas encore implémenté. " +
-            "À implémenter : utiliser libsecret via P/Invoke ou package Tmds.DBus");
+        if (string.IsNullOrWhiteSpace(key))
+            throw new ArgumentException("La clé ne peut pas être vide", nameof(key));
+        if (string.IsNullOrWhiteSpace(value))
+            throw new ArgumentException("La valeur ne peut pas être vide", nameof(value));
+
+        // Le secret passe par l'entrée standard, jamais par la ligne de commande
+        var (exitCode, _, error) = await RunSecretToolAsync(value, "store", $"--label=Jalrarix {key}", "service", ServiceName, "key", key);
+        if (exitCode != 0)
+            throw new InvalidOperationException($"secret-tool store a échoué ({exitCode}) : {error}");
     }
 
-    public Task<string?> LoadAsync(string key)
+    public async Task<string?> LoadAsync(string key)
     {
-        throw new NotImplementedException(
-            "Linux secure storage n'est pas encore implémenté. " +
-            "À implémenter : utiliser libsecret via P/Invoke ou package Tmds.DBus");
+        if (string.IsNullOrWhiteSpace(key))
+            throw new ArgumentException("La clé ne peut pas être vide", nameof(key));
+
+        var (exitCode, output, error) = await RunSecretToolAsync(null, "lookup", "service", ServiceName, "key", key);
+        if (exitCode == 0)
+            return output;
+        // Code 1 sans message : aucune entrée pour cette clé
+        if (string.IsNullOrWhiteSpace(error))
+            return null;
+        throw new InvalidOperationException($"secret-tool lookup a échoué ({exitCode}) : {error}");
     }
 
-    public Task DeleteAsync(string key)
+    public async Task DeleteAsync(string key)
     {
-        throw new NotImplementedException(
-            "Linux secure storage n'est pas encore implémenté. " +
-            "À implémenter : utiliser libsecret via P/Invoke ou package Tmds.DBus");
+        if (string.IsNullOrWhiteSpace(key))
+            throw new ArgumentException("La clé ne peut pas être vide", nameof(key));
+
+        // Code 1 sans message : rien à supprimer
+        var (exitCode, _, error) = await RunSecretToolAsync(null, "clear", "service", ServiceName, "key", key);
+        if (exitCode != 0 && !string.IsNullOrWhiteSpace(error))
+            throw new InvalidOperationException($"secret-tool clear a échoué ({exitCode}) : {error}");
     }
 
-    public Task<Dictionary<string, Guid>> LoadAccountsIndexAsync()
+    public async Task<Dictionary<string, Guid>> LoadAccountsIndexAsync()
     {
-        throw new NotImplementedException("Linux secure storage n'est pas encore implémenté.");
+        // Comme WindowsSecureStorage : index absent ou illisible → index vide
+        try
+        {
+            var indexJson = await LoadAsync("accounts_index");
+            if (string.IsNullOrEmpty(indexJson))
+                return new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+
+            return new Dictionary<string, Guid>(
+                JsonSerializer.Deserialize<Dictionary<string, Guid>>(indexJson) ?? new Dictionary<string, Guid>(),
+                StringComparer.OrdinalIgnoreCase);
+        }
+        catch (Exception)
+        {
+            return new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+        }
     }
 
-    public Task SaveAccountsIndexAsync(Dictionary<string, Guid> index)
+    public async Task SaveAccountsIndexAsync(Dictionary<string, Guid> index)
     {
-        throw new NotImplementedException("Linux secure storage n'est pas encore implémenté.");
+        await StoreAsync("accounts_index", JsonSerializer.Serialize(index));
     }
 
-    public Task<Guid?> GetUserIdForEmailAsync(string email)
+    public async Task<Guid?> GetUserIdForEmailAsync(string email)
     {
-        throw new NotImplementedException("Linux secure storage n'est pas encore implémenté.");
+        try
+        {
+            var index = await LoadAccountsIndexAsync();
+            return index.TryGetValue(email, out var userId) ? userId : null;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
     }
 
-    public Task AddAccountToIndexAsync(string email, Guid userId)
+    public async Task AddAccountToIndexAsync(string email, Guid userId)
     {
-        throw new NotImplementedException("Linux secure storage n'est pas encore implémenté.");
+        var index = await LoadAccountsIndexAsync();
+        index[email] = userId;
+        await SaveAccountsIndexAsync(index);
+    }
+
+    private const string ServiceName = "Jalrarix";
+
+    /// <summary>
+    /// Lance secret-tool (libsecret, paquet libsecret-tools) ; il faut un bus D-Bus de session et un Secret Service déverrouillé
+    /// </summary>
+    private static async Task<(int ExitCode, string Output, string Error)> RunSecretToolAsync(string? input, params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo("secret-tool")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            StandardOutputEncoding = Encoding.UTF8,
+            StandardErrorEncoding = Encoding.UTF8
+        };
+        foreach (var argument in arguments)
+            startInfo.ArgumentList.Add(argument);
+
+        using var process = Process.Start(startInfo)!;
+        var outputTask = process.StandardOutput.ReadToEndAsync();
+        var errorTask = process.StandardError.ReadToEndAsync();
+        if (input != null)
+        {
+            var bytes = Encoding.UTF8.GetBytes(input);
+            await process.StandardInput.BaseStream.WriteAsync(bytes);
+        }
+        process.StandardInput.Close();
+        await process.WaitForExitAsync();
+        return (process.ExitCode, await outputTask, (await errorTask).Trim());
     }
 }

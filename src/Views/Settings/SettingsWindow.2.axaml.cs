@@ -10,9 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
-using Jalrarix.Services.Bilans;
-using Jalrarix.Services.Export;
-using Jalrarix.Services.Oubli;
+using Avalonia.Input;
 using Jalrarix.Views.Planning;
 using System.Collections.Generic;
 using System.Linq;
@@ -94,7 +92,7 @@ public partial class SettingsWindow : Window
         var firstDayOfWeek = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("FirstDayOfWeekIndex"),
+            [!SelectingItemsControl.SelectedIndexProperty] = new Binding("FirstDayOfWeek"),
             Items = { "Dimanche", "Lundi" }
         };
 
@@ -107,18 +105,18 @@ public partial class SettingsWindow : Window
         };
         // Prices run 0–9999 in 0.5 steps and show two decimals. For example, 45.5 displays as
         // "45.50".
-        AddCell(prices, 0, 0, CreateField("🔵 Bilan", CreateNumber("PriceBilan", 0m, 9999m, 0.5m, "F2")));
-        AddCell(prices, 0, 2, CreateField("🟢 Suivi", CreateNumber("PriceSuivi", 0m, 9999m, 0.5m, "F2")));
-        AddCell(prices, 2, 0, CreateField("🟠 Consultation", CreateNumber("PriceConsultation", 0m, 9999m, 0.5m, "F2")));
-        AddCell(prices, 2, 2, CreateField("⚫ Autre", CreateNumber("PriceAutre", 0m, 9999m, 0.5m, "F2")));
+        AddCell(prices, 0, 0, CreateField("🔵 Bilan", CreateNumber("DefaultPriceBilan", 0m, 9999m, 0.5m, "F2")));
+        AddCell(prices, 0, 2, CreateField("🟢 Suivi", CreateNumber("DefaultPriceSuivi", 0m, 9999m, 0.5m, "F2")));
+        AddCell(prices, 2, 0, CreateField("🟠 Consultation", CreateNumber("DefaultPriceConsultation", 0m, 9999m, 0.5m, "F2")));
+        AddCell(prices, 2, 2, CreateField("⚫ Autre", CreateNumber("DefaultPriceAutre", 0m, 9999m, 0.5m, "F2")));
 
         // The "0" format shows whole hours. Start is limited to 0–23 and end to 1–24, so end can
         // be 24 for midnight. The control does not enforce start < end.
         return CreateTab("📅  Planning",
             CreateSection("Amplitude horaire",
                 CreatePair(
-                    CreateField("Heure de début", CreateNumber("StartHour", 0m, 23m, 1m, "0")),
-                    CreateField("Heure de fin", CreateNumber("EndHour", 1m, 24m, 1m, "0")))),
+                    CreateField("Heure de début", CreateNumber("DayStartHour", 0m, 23m, 1m, "0")),
+                    CreateField("Heure de fin", CreateNumber("DayEndHour", 1m, 24m, 1m, "0")))),
             CreateSection("Options d'affichage",
                 new StackPanel
                 {
@@ -126,7 +124,7 @@ public partial class SettingsWindow : Window
                     Children =
                     {
                         CreatePair(
-                            CreateField("Durée par défaut (min)", CreateNumber("DefaultDuration", 5m, 480m, 5m, "0")),
+                            CreateField("Durée par défaut (min)", CreateNumber("DefaultDurationMinutes", 5m, 480m, 5m, "0")),
                             CreateField("Premier jour de semaine", firstDayOfWeek)),
                         new StackPanel
                         {
@@ -163,8 +161,8 @@ public partial class SettingsWindow : Window
 
         var colorList = new ListBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("InvoiceColors"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedInvoiceColor"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("AvailablePdfColors"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPdfColor"),
             Background = new ImmutableSolidColorBrush(0x00FFFFFF),
             BorderThickness = new Thickness(0),
             ItemsPanel = CreateColorItemsPanel(),
@@ -216,7 +214,7 @@ public partial class SettingsWindow : Window
         {
             Content = "✖ Supprimer",
             Padding = new Thickness(12, 6, 12, 6),
-            [!Visual.IsVisibleProperty] = new Binding("SignaturePath") { Converter = ObjectConverters.IsNotNull }
+            [!Visual.IsVisibleProperty] = new Binding("SignatureImagePath") { Converter = ObjectConverters.IsNotNull }
         };
         removeSignatureButton.Click += OnRemoveSignatureClick;
 
@@ -247,7 +245,7 @@ public partial class SettingsWindow : Window
                             "120,16,*"),
                         CreatePair(
                             CreateField("Téléphone", CreateTextBox("Phone", "06 00 00 00 00")),
-                            CreateField("Email professionnel", CreateTextBox("Email", "cabinet@exemple.fr")))
+                            CreateField("Email professionnel", CreateTextBox("PractitionerEmail", "cabinet@exemple.fr")))
                     }
                 }),
             CreateSection("Facturation",
@@ -264,10 +262,10 @@ public partial class SettingsWindow : Window
                                 Spacing = 16,
                                 Children =
                                 {
-                                    CreatePaymentOption("AcceptCash", "Espèces"),
+                                    CreatePaymentOption("AcceptEspeces", "Espèces"),
                                     CreatePaymentOption("AcceptCheque", "Chèque"),
-                                    CreatePaymentOption("AcceptTransfer", "Virement"),
-                                    CreatePaymentOption("AcceptCard", "CB")
+                                    CreatePaymentOption("AcceptVirement", "Virement"),
+                                    CreatePaymentOption("AcceptCb", "CB")
                                 }
                             },
                             5),
@@ -384,7 +382,7 @@ public partial class SettingsWindow : Window
                     }
                 },
                 importAccent),
-            CreateStatusBanner("DataStatusMessage", StringConverters.IsNotNullOrEmpty, new Thickness(12, 8, 12, 8)));
+            CreateStatusBanner("DataTransferStatus", StringConverters.IsNotNullOrEmpty, new Thickness(12, 8, 12, 8)));
     }
 
     /// <summary>
@@ -395,7 +393,7 @@ public partial class SettingsWindow : Window
     {
         // Footer status shows whenever StatusMessage is non-null, even when it is empty. The data
         // tab's banner hides on empty strings too.
-        var status = CreateStatusBanner("StatusMessage", ObjectConverters.IsNotNull, new Thickness(10, 6, 10, 6));
+        var status = CreateStatusBanner("SaveStatus", ObjectConverters.IsNotNull, new Thickness(10, 6, 10, 6));
         status.HorizontalAlignment = HorizontalAlignment.Left;
         Grid.SetColumn(status, 0);
 

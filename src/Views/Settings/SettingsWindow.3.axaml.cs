@@ -17,10 +17,9 @@ public partial class SettingsWindow : Window
     /// </summary>
     private static readonly FuncDataTemplate<object> ColorSwatchTemplate = new((_, _) => BuildBorderContent());
 
-    public SettingsWindow()
-    {
-        InitializeComponent();
-    }
+    private static FuncTemplate<Panel?> CreateColorItemsPanel() => ColorSwatchPanelTemplate;
+
+    private static FuncDataTemplate<object> CreateColorItemTemplate() => ColorSwatchTemplate;
 
     private static Panel? BuildWrapPanelRoot()
     {

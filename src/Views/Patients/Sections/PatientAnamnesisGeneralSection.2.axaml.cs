@@ -7,6 +7,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Jalrarix.Models;
 using Jalrarix.ViewModels;
@@ -17,62 +18,21 @@ namespace Jalrarix.Views.Patients.Sections
 {
     public partial class PatientAnamnesisGeneralSection : PatientSectionBase
     {
-        public PatientAnamnesisGeneralSection()
+        /// <summary>
+        /// Cette section n'a pas de .axaml : InitializeComponent construit la mise en page en code,
+        /// la section servant d'objet racine aux ControlBuilders des cellules.
+        /// </summary>
+        private void InitializeComponent()
         {
-            InitializeComponent();
+            BuildLayout(new RootObjectProvider(this), this);
         }
 
-        /// <summary>
-        /// The previous-assessment table is recalculated before the patient is marked changed.
-        /// CellEditEnding fires on cancel as well as on commit, so a cancelled edit also marks the
-        /// patient changed.
-        /// </summary>
-        private void OnBilanAnterieurCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
+        private sealed class RootObjectProvider : IServiceProvider, IRootObjectProvider
         {
-            if (DataContext is PatientViewModel vm)
-            {
-                vm.RecalculateBilansAnterieurs();
-                vm.MarkDirtyCommand.Execute(null);
-            }
-        }
-
-        /// <summary>
-        /// Same sequence as for previous assessments: recalculate the previous follow-ups, then
-        /// mark the patient changed. A cancelled edit marks the patient changed as well.
-        /// </summary>
-        private void OnSuiviAnterieurCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
-        {
-            if (DataContext is PatientViewModel vm)
-            {
-                vm.RecalculateSuivisAnterieurs();
-                vm.MarkDirtyCommand.Execute(null);
-            }
-        }
-        
-        /// <summary>
-        /// Shared by every numeric field, text field, check box and the crawling-mode combo box
-        /// built in this section. When the DataContext is not a PatientViewModel, nothing happens.
-        /// </summary>
-        private void OnFieldLostFocus(object? sender, RoutedEventArgs e)
-        {
-            // Marquer le patient comme modifié quand un champ perd le focus
-            if (DataContext is PatientViewModel vm)
-            {
-                vm.MarkDirtyCommand.Execute(null);
-            }
-        }
-
-        /// <summary>
-        /// Medical history has no recalculation step, so an edit here only marks the patient
-        /// changed.
-        /// </summary>
-        private void OnAntecedentMedicalCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
-        {
-            // Marquer le patient comme modifié
-            if (DataContext is PatientViewModel vm)
-            {
-                vm.MarkDirtyCommand.Execute(null);
-            }
+            public RootObjectProvider(object root) => RootObject = root;
+            public object RootObject { get; }
+            public object IntermediateRootObject => RootObject;
+            public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
         }
 
         /// <summary>
@@ -111,15 +71,15 @@ namespace Jalrarix.Views.Patients.Sections
             // columns share the available width.
             var bilansGrid = CreateEditableGrid("BilansAnterieurs", root.OnBilanAnterieurCellEditEnding);
             bilansGrid.Columns.Add(CreateTemplateColumn("Date", new DataGridLength(110), null,
-                ControlBuilders.BuildBilanDateCell, ControlBuilders.BuildBilanDateEditor, serviceProvider));
+                ControlBuilders.BuildMonthYearLabel, ControlBuilders.BuildMonthYearPicker, serviceProvider));
             bilansGrid.Columns.Add(CreateTemplateColumn("Spécialité", new DataGridLength(1, DataGridLengthUnitType.Star), 140,
-                ControlBuilders.BuildBilanSpecialtyCell, ControlBuilders.BuildBilanSpecialtyEditor, serviceProvider));
+                ControlBuilders.BuildTrimmedTextBlock, ControlBuilders.BuildTherapyComboBox, serviceProvider));
             bilansGrid.Columns.Add(CreateTemplateColumn("Praticien", new DataGridLength(2, DataGridLengthUnitType.Star), 120,
-                ControlBuilders.BuildBilanPractitionerCell, ControlBuilders.BuildBilanPractitionerEditor, serviceProvider));
+                ControlBuilders.BuildTrimmedValueTextBlock, ControlBuilders.BuildNoteTextBox, serviceProvider));
             // A null editor builder leaves the column with no CellEditingTemplate, so the actions
             // cell only has its display template.
             bilansGrid.Columns.Add(CreateTemplateColumn("Actions", new DataGridLength(100), 100,
-                ControlBuilders.BuildBilanActionsCell, null, serviceProvider));
+                ControlBuilders.BuildDeleteButton, null, serviceProvider));
             bilansPanel.Children.Add(bilansGrid);
 
             // Suivis antérieurs
@@ -129,12 +89,12 @@ namespace Jalrarix.Views.Patients.Sections
 
             var suivisGrid = CreateEditableGrid("SuivisAnterieurs", root.OnSuiviAnterieurCellEditEnding);
             suivisGrid.Columns.Add(CreateTemplateColumn("Début", new DataGridLength(100), null,
-                ControlBuilders.BuildSuiviStartCell, ControlBuilders.BuildSuiviStartEditor, serviceProvider));
+                ControlBuilders.BuildMonthYearDisplay, ControlBuilders.BuildMonthYearDatePicker, serviceProvider));
             suivisGrid.Columns.Add(CreateTemplateColumn("Fin", new DataGridLength(100), null,
-                ControlBuilders.BuildSuiviEndCell, ControlBuilders.BuildDatePicker, serviceProvider));
+                ControlBuilders.BuildMonthYearCaption, ControlBuilders.BuildDatePicker, serviceProvider));
             // This column has no LostFocus hook. Changes to it go through the grid's
             // CellEditEnding handler.
-            suivisGrid.Columns.Add(CreateCheckBoxColumn("Toujours d'actualité ?", "ToujoursDActualite", DataGridLength.Auto, null));
+            suivisGrid.Columns.Add(CreateCheckBoxColumn("Toujours d'actualité ?", "IsOngoing", DataGridLength.Auto, null));
             suivisGrid.Columns.Add(CreateTemplateColumn("Spécialité", new DataGridLength(1, DataGridLengthUnitType.Star), 120,
                 ControlBuilders.BuildDetailTextBlock, ControlBuilders.BuildFollowUpComboBox, serviceProvider));
             suivisGrid.Columns.Add(CreateTemplateColumn("Praticien", new DataGridLength(2, DataGridLengthUnitType.Star), 100,
@@ -158,12 +118,12 @@ namespace Jalrarix.Views.Patients.Sections
             });
             // Unlike the follow-ups column of the same name, this one has a fixed width of 180
             // instead of an automatic width.
-            antecedentsGrid.Columns.Add(CreateCheckBoxColumn("Toujours d'actualité ?", "ToujoursDActualite", new DataGridLength(180), 180));
+            antecedentsGrid.Columns.Add(CreateCheckBoxColumn("Toujours d'actualité ?", "IsOngoing", new DataGridLength(180), 180));
             antecedentsGrid.Columns.Add(CreateTemplateColumn("Actions", new DataGridLength(100), 100,
                 ControlBuilders.BuildDeleteItemButton, null, serviceProvider));
             antecedentsPanel.Children.Add(antecedentsGrid);
 
-            var antecedentsPreview = CreateNarrativePreview(root, "AntecedentsMedicauxNarratif");
+            var antecedentsPreview = CreateNarrativePreview(root, "AntecedentsMedicauxPreview");
             antecedentsPreview.Margin = new Thickness(0, 4, 0, 0);
             antecedentsPanel.Children.Add(antecedentsPreview);
 
@@ -176,33 +136,33 @@ namespace Jalrarix.Views.Patients.Sections
             naissanceField.Children.Add(new TextBlock { Text = "Naissance (semaines d'aménorrhée (SA))" });
             // Gestational weeks are limited to 20–45, shown as whole numbers, and stepped by the
             // default increment.
-            naissanceField.Children.Add(CreateNumericField(root, "NaissanceSA", "Ex: 39", 20m, 45m, "0", null));
+            naissanceField.Children.Add(CreateNumericField(root, "BornAtWeeks", "Ex: 39", 20m, 45m, "0", null));
 
             var poidsField = CreateField(developpementGrid, 0, 1);
             poidsField.Children.Add(new TextBlock { Text = "Poids de naissance (kg)" });
             // Birth weight is limited to 0.5–8 kg. The "0.00" format with a 0.1 step means one
             // click moves from 3.25 to 3.35.
-            poidsField.Children.Add(CreateNumericField(root, "PoidsNaissance", "Ex: 3.25", 0.5m, 8m, "0.00", 0.1m));
+            poidsField.Children.Add(CreateNumericField(root, "BirthWeight", "Ex: 3.25", 0.5m, 8m, "0.00", 0.1m));
 
             var marcheField = CreateField(developpementGrid, 1, 0);
             marcheField.Children.Add(new TextBlock { Text = "Âge marche (mois)" });
             // The upper bound of 999 months lets the walking age go well beyond the childhood
             // range.
-            marcheField.Children.Add(CreateNumericField(root, "AgeMarche", "Ex: 14", 0m, 999m, "0", null));
+            marcheField.Children.Add(CreateNumericField(root, "AgeStartedWalking", "Ex: 14", 0m, 999m, "0", null));
 
             var quatrePattesField = CreateField(developpementGrid, 1, 1);
             quatrePattesField.Children.Add(new TextBlock { Text = "Mode de déplacement à 4 pattes" });
             var quatrePattesComboBox = new ComboBox { IsEditable = true };
             // Because the combo box is editable, SelectedItem can be typed text that is not one of
             // the four listed options.
-            quatrePattesComboBox.Bind(ComboBox.SelectedItemProperty, new Binding("ModeDeplacement4Pattes"));
+            quatrePattesComboBox.Bind(ComboBox.SelectedItemProperty, new Binding("CrawlingMode"));
             AttachLostFocus(root, quatrePattesComboBox);
             quatrePattesComboBox.Items.Add("Bien alterné");
             quatrePattesComboBox.Items.Add("En rampant");
             quatrePattesComboBox.Items.Add("En reculant");
             quatrePattesComboBox.Items.Add("Pas de 4 pattes");
             quatrePattesField.Children.Add(quatrePattesComboBox);
-            quatrePattesField.Children.Add(CreateNarrativePreview(root, "ModeDeplacement4PattesNarratif"));
+            quatrePattesField.Children.Add(CreateNarrativePreview(root, "CrawlingModePreview"));
 
             // Continence
             var continence = CreateSubsection(root, "Continence", content);
@@ -212,19 +172,19 @@ namespace Jalrarix.Views.Patients.Sections
             var propreteJourField = CreateField(continenceGrid, 0, 0);
             propreteJourField.Children.Add(new TextBlock { Text = "Âge propreté jour (années)" });
             // Both continence ages share the same 0–15 year range and whole-number format.
-            propreteJourField.Children.Add(CreateNumericField(root, "AgePropreteJour", "Ex: 3", 0m, 15m, "0", null));
+            propreteJourField.Children.Add(CreateNumericField(root, "AgeDaytimeDryness", "Ex: 3", 0m, 15m, "0", null));
 
             var propreteJourDetails = CreateField(continenceGrid, 0, 1);
-            propreteJourDetails.Children.Add(CreateCheckBox(root, "Avant maternelle", "PropreteJourAvantMaternelle"));
-            propreteJourDetails.Children.Add(CreateCheckBox(root, "A encore des accidents diurnes", "AccidentsDiurnes"));
+            propreteJourDetails.Children.Add(CreateCheckBox(root, "Avant maternelle", "DaytimeDrynessBeforePreschool"));
+            propreteJourDetails.Children.Add(CreateCheckBox(root, "A encore des accidents diurnes", "HasDaytimeAccidents"));
 
             var propreteNuitField = CreateField(continenceGrid, 1, 0);
             propreteNuitField.Children.Add(new TextBlock { Text = "Âge propreté nuit (années)" });
-            propreteNuitField.Children.Add(CreateNumericField(root, "AgePropreteNuit", "Ex: 4", 0m, 15m, "0", null));
+            propreteNuitField.Children.Add(CreateNumericField(root, "AgeNighttimeDryness", "Ex: 4", 0m, 15m, "0", null));
 
             var propreteNuitDetails = CreateField(continenceGrid, 1, 1);
-            propreteNuitDetails.Children.Add(CreateCheckBox(root, "Avant maternelle", "PropreteNuitAvantMaternelle"));
-            propreteNuitDetails.Children.Add(CreateCheckBox(root, "A encore des accidents nocturnes", "AccidentsNocturnes"));
+            propreteNuitDetails.Children.Add(CreateCheckBox(root, "Avant maternelle", "NighttimeDrynessBeforePreschool"));
+            propreteNuitDetails.Children.Add(CreateCheckBox(root, "A encore des accidents nocturnes", "HasNighttimeAccidents"));
 
             // Langage
             var langage = CreateSubsection(root, "Langage", content);
@@ -234,18 +194,18 @@ namespace Jalrarix.Views.Patients.Sections
             var oralPanel = new StackPanel { Spacing = 4 };
             langagePanel.Children.Add(oralPanel);
             oralPanel.Children.Add(new TextBlock { Text = "Problèmes à l'oral" });
-            oralPanel.Children.Add(CreateTextField(root, "ProblemesOral", "Ex: Facilité, Bavard, Réservé, Bégaiement..."));
-            oralPanel.Children.Add(CreateNarrativePreview(root, "ProblemesOralNarratif"));
+            oralPanel.Children.Add(CreateTextField(root, "OralLanguageIssues", "Ex: Facilité, Bavard, Réservé, Bégaiement..."));
+            oralPanel.Children.Add(CreateNarrativePreview(root, "OralLanguagePreview"));
 
             var ecritPanel = new StackPanel { Spacing = 4 };
             langagePanel.Children.Add(ecritPanel);
             ecritPanel.Children.Add(new TextBlock { Text = "Problèmes à l'écrit" });
-            ecritPanel.Children.Add(CreateTextField(root, "ProblemesEcrit", "Ex: Facilité, Problème d'orthographe..."));
-            ecritPanel.Children.Add(CreateNarrativePreview(root, "ProblemesEcritNarratif"));
+            ecritPanel.Children.Add(CreateTextField(root, "WrittenLanguageIssues", "Ex: Facilité, Problème d'orthographe..."));
+            ecritPanel.Children.Add(CreateNarrativePreview(root, "WrittenLanguagePreview"));
 
             // Vision
             var vision = CreateSubsection(root, "Vision", content);
-            vision.Children.Add(CreateCheckBox(root, "Porte des lunettes", "PorteLunettes"));
+            vision.Children.Add(CreateCheckBox(root, "Porte des lunettes", "HasGlasses"));
 
             var correctionPanel = new StackPanel
             {
@@ -254,19 +214,19 @@ namespace Jalrarix.Views.Patients.Sections
             };
             // The correction types are shown only while PorteLunettes is true. Their values stay
             // bound, and are not cleared, when the box is unchecked.
-            correctionPanel.Bind(IsVisibleProperty, new Binding("PorteLunettes"));
+            correctionPanel.Bind(IsVisibleProperty, new Binding("HasGlasses"));
             vision.Children.Add(correctionPanel);
             correctionPanel.Children.Add(new TextBlock
             {
                 Text = "Type(s) de correction :",
                 FontWeight = FontWeight.Medium
             });
-            correctionPanel.Children.Add(CreateCheckBox(root, "Myope", "Myope"));
-            correctionPanel.Children.Add(CreateCheckBox(root, "Hypermétrope", "Hypermetrope"));
-            correctionPanel.Children.Add(CreateCheckBox(root, "Astigmate", "Astigmate"));
-            correctionPanel.Children.Add(CreateCheckBox(root, "Presbyte", "Presbyte"));
-            correctionPanel.Children.Add(CreateCheckBox(root, "Strabisme", "Strabisme"));
-            correctionPanel.Children.Add(CreateCheckBox(root, "De repos", "DeRepos"));
+            correctionPanel.Children.Add(CreateCheckBox(root, "Myope", "IsMyope"));
+            correctionPanel.Children.Add(CreateCheckBox(root, "Hypermétrope", "IsHypermetrope"));
+            correctionPanel.Children.Add(CreateCheckBox(root, "Astigmate", "IsAstigmate"));
+            correctionPanel.Children.Add(CreateCheckBox(root, "Presbyte", "IsPresbyte"));
+            correctionPanel.Children.Add(CreateCheckBox(root, "Strabisme", "HasStrabisme"));
+            correctionPanel.Children.Add(CreateCheckBox(root, "De repos", "HasGlassesDeRepos"));
         }
 
         private static Grid CreateListHeader(string title, string buttonText, string commandPath)

@@ -15,7 +15,7 @@ namespace Jalrarix.Views.Patients.Sections
 {
     public partial class PatientAnamnesisGeneralSection : PatientSectionBase
     {
-        private static class ControlBuilders
+        private static partial class ControlBuilders
         {
             public static object BuildDatePicker(IServiceProvider serviceProvider)
             {
@@ -23,8 +23,8 @@ namespace Jalrarix.Views.Patients.Sections
                 // The converter is resolved by resource key while the template is being built; if
                 // the key is missing or the resource is not an IValueConverter, the Date binding
                 // gets no converter.
-                var converter = new StaticResourceExtension("MonthYearConverter").ProvideValue(serviceProvider) as IValueConverter;
-                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("Date") { Converter = converter });
+                var converter = new StaticResourceExtension("MonthYearDateTimeOffsetConverter").ProvideValue(serviceProvider) as IValueConverter;
+                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("EndDate") { Converter = converter });
                 return datePicker;
             }
 
@@ -35,7 +35,7 @@ namespace Jalrarix.Views.Patients.Sections
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                textBlock.Bind(TextBlock.TextProperty, new Binding("Sujet"));
+                textBlock.Bind(TextBlock.TextProperty, new Binding("Specialty"));
                 return textBlock;
             }
 
@@ -45,7 +45,7 @@ namespace Jalrarix.Views.Patients.Sections
                 {
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 };
-                comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Sujet") { Mode = BindingMode.TwoWay });
+                comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Specialty") { Mode = BindingMode.TwoWay });
 
                 var root = GetRoot(serviceProvider);
                 // Without a root the combo box still binds two-way to Sujet, but changing the
@@ -81,7 +81,7 @@ namespace Jalrarix.Views.Patients.Sections
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                textBlock.Bind(TextBlock.TextProperty, new Binding("Practitioner"));
+                textBlock.Bind(TextBlock.TextProperty, new Binding("PractitionerName"));
                 return textBlock;
             }
 
@@ -92,7 +92,7 @@ namespace Jalrarix.Views.Patients.Sections
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                textBox.Bind(TextBox.TextProperty, new Binding("Practitioner") { Mode = BindingMode.TwoWay });
+                textBox.Bind(TextBox.TextProperty, new Binding("PractitionerName") { Mode = BindingMode.TwoWay });
 
                 var root = GetRoot(serviceProvider);
                 if (root is not null)
@@ -109,12 +109,12 @@ namespace Jalrarix.Views.Patients.Sections
 
             public static object BuildDeletePatientButton(IServiceProvider serviceProvider)
             {
-                return CreateDeleteButton("SupprimerSuiviCommand");
+                return CreateDeleteButton("DeleteSuiviAnterieurCommand");
             }
 
             public static object BuildDeleteItemButton(IServiceProvider serviceProvider)
             {
-                return CreateDeleteButton("SupprimerElementCommand");
+                return CreateDeleteButton("DeleteAntecedentMedicalCommand");
             }
 
             private static Button CreateDeleteButton(string commandName)

@@ -21,18 +21,9 @@ namespace Jalrarix.Views.Patients.Sections {
                 /// Each Build method creates one row control for the assessment and follow-up
                 /// lists. Each binding resolves against the row item's data context.
                 /// </summary>
-                private static class ControlBuilders {
+                private static partial class ControlBuilders {
                     private const string MonthYearFormat = "{0:MM/yyyy}";
-                    private const string MonthYearConverterKey = "MonthYearConverter";
-
-                    /// <summary>
-                    /// Returns null when there is no provider or when the root object is not this
-                    /// section.
-                    /// </summary>
-                    private static PatientAnamnesisGeneralSection GetRoot(IServiceProvider serviceProvider) {
-                        IRootObjectProvider provider = serviceProvider?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider;
-                        return provider?.RootObject as PatientAnamnesisGeneralSection;
-                    }
+                    private const string MonthYearConverterKey = "MonthYearDateTimeOffsetConverter";
 
                     /// <summary>
                     /// The section's own resources are tried first and the application's second. If

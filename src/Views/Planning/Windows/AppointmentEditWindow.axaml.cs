@@ -3,8 +3,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using FluentAvalonia.UI.Controls;
 using Jalrarix.Core;
-using Jalrarix.Core.Database.Helpers;
-using Jalrarix.Core.Models;
 using Jalrarix.Models;
 using Jalrarix.Services.Interfaces;
 using Jalrarix.ViewModels.Planning;

@@ -18,7 +18,7 @@ public partial class BhkTestWindow : Window
         base.OnOpened(e);
 
         // Ajuster la taille de la fenêtre à l'écran
-        WindowSizeHelper.AdaptToScreen(this, heightPercent: 0.95, maxWidthPercent: 0.9);
+        WindowSizeHelper.AdaptToScreen(this, heightRatio: 0.95, widthRatio: 0.9);
 
         // Focus le premier champ d'éval de la version correspondant au patient
         if (DataContext is BhkTestViewModel vm)
