@@ -24,6 +24,6 @@ public static class TestApp
         Environment.SetEnvironmentVariable("Api__Environment", "Local");
         Environment.SetEnvironmentVariable("Api__LocalUrl", LicensedServer.Start());
         Program.UseEncryptedSqlite();
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
