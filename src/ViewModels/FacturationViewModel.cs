@@ -140,7 +140,7 @@ namespace Jalrarix.ViewModels
                 // Starting from day 1 keeps AddMonths from clamping short months. If today is in
                 // March, i = 0 gives March and i = 11 gives April of the previous year.
                 var target = new DateTime(today.Year, today.Month, 1).AddMonths(-i);
-                var label = target.ToString("MMMM yyyy");
+                var label = target.ToString("MMMM yyyy", CultureInfo.GetCultureInfo("fr-FR"));
                 label = char.ToUpper(label[0]) + label.Substring(1); // "Juin 2026"
                 options.Add(new MonthFilterOption(label, target.Month, target.Year));
             }

@@ -300,7 +300,7 @@ public partial class PlanningView : UserControl
             };
             var hoverRect = new Border
             {
-                Background   = Brush.Parse("#4A90E220"),
+                Background   = Brush.Parse("#204A90E2"),
                 CornerRadius = new CornerRadius(4),
                 IsVisible    = false,
                 Height       = Math.Max(defaultDurPx, 16),
@@ -321,7 +321,7 @@ public partial class PlanningView : UserControl
 
                 var pos         = e.GetPosition((Visual)s!);
                 // Clamp à 6h–20h : les zones compressées ne produisent plus de hover
-                int totalMinCur = Math.Clamp(PixelToTotalMinutes15(pos.Y, dayStart, dayEnd), dayStart * 60, (dayEnd * 60) - 1);
+                int totalMinCur = Math.Clamp(PixelToTotalMinutes15(pos.Y, dayStart, dayEnd), dayStart * 60, (dayEnd * 60) - 15);
                 int curH        = totalMinCur / 60;
                 int curM        = totalMinCur % 60;
 
@@ -1290,6 +1290,8 @@ public partial class PlanningView : UserControl
             }
 
             var practitionerId = authService.CurrentUser?.Id ?? Guid.Empty;
+            // Le compteur vit dans PractitionerSettings : la ligne doit exister pour qu'il avance.
+            await App.Services!.GetRequiredService<IPractitionerSettingsService>().GetOrCreateAsync(practitionerId);
             var invoiceNumber  = await factureService.GenerateInvoiceNumberAsync(practitionerId);
 
             var facture = new Facture

@@ -8,6 +8,6 @@ namespace Jalrarix.Services.Interfaces
         /// <summary>
         /// Returns the invoice PDF as bytes; saving or displaying it is up to the caller.
         /// </summary>
-        Task<byte[]> GenerateFacturePdfAsync(Facture facture, Patient patient, PractitionerSettings practitioner);
+        Task<byte[]> GenerateFacturePdfAsync(Facture facture, Patient? patient, PractitionerSettings practitioner);
     }
 }
