@@ -103,7 +103,7 @@ namespace Jalrarix.Views.Planning.Windows
             _logger?.LogInformation("OnSaveClick terminé");
         }
 
-        private void OnAppointmentSaved(object? sender, AppointmentSavedEventArgs e)
+        private async void OnAppointmentSaved(object? sender, AppointmentSavedEventArgs e)
         {
             _logger?.LogInformation("OnAppointmentSaved — IsNewAppointment={IsNew}, Patient={Patient}",
                 e.IsNewAppointment, e.Patient?.Id);
@@ -114,6 +114,10 @@ namespace Jalrarix.Views.Planning.Windows
             // caller receives true. OnSaveClick never closes the window itself.
             Close(true);
             _logger?.LogInformation("Close(true) exécuté");
+
+            // Puis proposer l'email de confirmation quand le patient a une adresse
+            if (!string.IsNullOrWhiteSpace(e.Patient?.Email))
+                await HandleEmailConfirmationAsync(e);
         }
 
         private async Task HandleEmailConfirmationAsync(AppointmentSavedEventArgs e)
