@@ -202,8 +202,8 @@ public class EvicCalculator
 /// <remarks>
 /// Règles d'ajustement (selon mois actuel) :
 /// - CP → CE1 : Toujours, toute l'année
-/// - 5ème → 5ème (janv-août) OU 6ème (sept-déc)
-/// - 3ème → 3ème (janv-août) OU 5ème (sept-déc)
+/// - 5ème → 4ème (janv-août) OU 6ème (sept-déc)
+/// - 3ème → 2nde (janv-août) OU 4ème (sept-déc)
 /// </remarks>
 public (bool isAdjusted, SchoolGrade adjustedGrade, string message) CheckClassAdjustment(
     SchoolGrade schoolGrade,
@@ -247,14 +247,14 @@ public (bool isAdjusted, SchoolGrade adjustedGrade, string message) CheckClassAd
 /// <remarks>
 /// Règles d'ajustement :
 /// - CP → CE1 : Toujours
-/// - 5ème : Jan-Août → 5ème / Sept-Déc → 6ème
-/// - 3ème : Jan-Août → 3ème / Sept-Déc → 5ème
+/// - 5ème : Jan-Août → 4ème / Sept-Déc → 6ème
+/// - 3ème : Jan-Août → 2nde / Sept-Déc → 4ème
 /// </remarks>
 private SchoolGrade AdjustSchoolGradeIfNeeded(SchoolGrade grade)
 {
-    // Reads the local clock at call time: months 9 to 12 shift 5ème to 6ème and 3ème to 5ème. The
-    // shift is applied once, so 3ème never continues down to 6ème. Grades other than CP, 5ème and
-    // 3ème pass through unchanged.
+    // Reads the local clock at call time: months 1 to 8 shift 5ème to 4ème and 3ème to 2nde, months
+    // 9 to 12 shift 5ème to 6ème and 3ème to 4ème (the normed grades, as in ESPARGOT). Grades other
+    // than CP, 5ème and 3ème pass through unchanged.
     var currentMonth = DateTime.Now.Month; // 1-12
     
     return grade switch
@@ -262,15 +262,15 @@ private SchoolGrade AdjustSchoolGradeIfNeeded(SchoolGrade grade)
         // CP → CE1 : Toujours
         SchoolGrade.CP => SchoolGrade.CE1,
         
-        // 5ème → 5ème (jan-août) OU 6ème (sept-déc)
+        // 5ème → 4ème (jan-août) OU 6ème (sept-déc)
         SchoolGrade.Cinquieme => currentMonth <= 8 
-            ? SchoolGrade.Cinquieme   // jan-août
+            ? SchoolGrade.Quatrieme   // jan-août
             : SchoolGrade.Sixieme,    // sept-déc
             
-        // 3ème → 3ème (jan-août) OU 5ème (sept-déc)
+        // 3ème → 2nde (jan-août) OU 4ème (sept-déc)
         SchoolGrade.Troisieme => currentMonth <= 8
-            ? SchoolGrade.Troisieme   // jan-août
-            : SchoolGrade.Cinquieme,  // sept-déc
+            ? SchoolGrade.Seconde     // jan-août
+            : SchoolGrade.Quatrieme,  // sept-déc
             
         _ => grade
     };

@@ -38,12 +38,10 @@ namespace Jalrarix.Views.Tests.Windows
             WindowSizeHelper.AdaptToScreen(this, 0.95, 0.90);
         }
 
-        public async void SetViewModel(EvicTestViewModel viewModel)
+        public void SetViewModel(EvicTestViewModel viewModel)
         {
+            // The caller (AssessmentDetailWindow) has already run InitializeAsync.
             DataContext = viewModel;
-            // DataContext is assigned before initialization so bindings attach first; the log line
-            // runs only once InitializeAsync completes.
-            await viewModel.InitializeAsync();
             _logger.LogInformation("📋 ViewModel EVIC initialisé");
         }
 
