@@ -457,6 +457,8 @@ namespace Jalrarix.ViewModels
                     e.PropertyName == nameof(GenderError) ||
                     e.PropertyName == nameof(SchoolGradeError) ||
                     e.PropertyName == nameof(ErrorMessage) ||
+                    e.PropertyName == nameof(Anamnesis) ||
+                    e.PropertyName == nameof(PatientId) ||
                     // Auto-save status properties (modifiées dans SaveAsync, ne doivent pas déclencher auto-save)
                     e.PropertyName == nameof(LastSaveStatus) ||
                     e.PropertyName == nameof(IsSaving))

@@ -300,6 +300,7 @@ public partial class PatientDetailViewModel : ViewModelBase
     /// Null until a patient is attached. GetAnamnesisFromViewModel turns null into Guid.Empty.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(IsCreateMode), nameof(WindowTitle))]
     private Guid? _patientId;
 
     private Patient? _patient;

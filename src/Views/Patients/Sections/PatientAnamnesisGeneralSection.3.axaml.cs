@@ -23,7 +23,7 @@ namespace Jalrarix.Views.Patients.Sections
                 // The converter is resolved by resource key while the template is being built; if
                 // the key is missing or the resource is not an IValueConverter, the Date binding
                 // gets no converter.
-                var converter = new StaticResourceExtension("MonthYearDateTimeOffsetConverter").ProvideValue(serviceProvider) as IValueConverter;
+                var converter = FindMonthYearConverter(GetRoot(serviceProvider));
                 datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("EndDate") { Converter = converter });
                 return datePicker;
             }
