@@ -74,6 +74,7 @@ namespace Jalrarix.ViewModels.Bilans;
                 e.PropertyName == nameof(LastSaveStatus) ||
                 e.PropertyName == nameof(IsSaving) ||
                 e.PropertyName == nameof(Tests) ||
+                e.PropertyName == nameof(TestCountDisplay) ||
                 e.PropertyName == nameof(AvailablePatients))
             {
                 return; // ← Ignore les propriétés calculées/UI-only
@@ -466,7 +467,7 @@ namespace Jalrarix.ViewModels.Bilans;
         OpenTestWindowRequested?.Invoke(this, (testCode, testResultId));
         
         // Fixed 500 ms pause. Nothing here waits for the test window to close, so the reload that
-        // follows shows whatever is stored at that moment.
+        // follows shows whatever is stored at that moment; the view reloads again once it closes.
         await Task.Delay(500); // Laisser le temps à la fenêtre de s'ouvrir et charger
     }
 
@@ -1131,6 +1132,7 @@ namespace Jalrarix.ViewModels.Bilans;
     #region Observable Properties - Assessment Data
     
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsEditMode), nameof(IsCreateMode))]
     private Guid? _assessmentId;
     
     /// <summary>
@@ -1248,6 +1250,7 @@ namespace Jalrarix.ViewModels.Bilans;
     #region Observable Properties - Tests
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(TestCountDisplay))]
     private ObservableCollection<TestResultItemViewModel> _tests = new();
 
     [ObservableProperty]
@@ -1474,9 +1477,9 @@ namespace Jalrarix.ViewModels.Bilans;
     #region Tests Management
 
     /// <summary>
-    /// Charge les tests du bilan courant
+    /// Charge les tests du bilan courant (aussi appelé par la fenêtre à la fermeture d'un test)
     /// </summary>
-    private async Task LoadTestsAsync()
+    public async Task LoadTestsAsync()
     {
         // With no saved assessment, the list is cleared and no refresh of the conclusion happens.
         if (!AssessmentId.HasValue)
@@ -1545,7 +1548,7 @@ namespace Jalrarix.ViewModels.Bilans;
             // Déclencher l'ouverture de la fenêtre du test
             OpenTestWindowRequested?.Invoke(this, (test.TestCode, test.Id));
             // Same fixed pause as OpenTestWindowAsync. The reload below does not wait for the
-            // window to close.
+            // window to close; the view reloads again once it closes.
             await Task.Delay(500);
             
             // Recharger après retour

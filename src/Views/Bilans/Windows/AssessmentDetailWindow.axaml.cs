@@ -493,6 +493,9 @@ public partial class AssessmentDetailWindow : Window
                     await notImplementedDialog.ShowAsync();
                     break;
             }
+
+            // La fenêtre du test est fermée : recharger les tests et la conclusion auto
+            if (DataContext is AssessmentDetailViewModel vm) await vm.LoadTestsAsync();
         }
         catch (Exception ex)
         {

@@ -25,13 +25,10 @@ public partial class EspargotTestWindow : Window
         Helpers.WindowSizeHelper.AdaptToScreen(this, 0.95, 0.9);
     }
 
-    public async void SetViewModel(EspargotTestViewModel viewModel)
+    public void SetViewModel(EspargotTestViewModel viewModel)
     {
-        // Assigned before initialisation, so bindings see the view model while its data loads.
+        // The caller (AssessmentDetailWindow) has already awaited InitializeAsync.
         this.DataContext = viewModel;
-        
-        // Initialisation asynchrone du ViewModel
-        await viewModel.InitializeAsync();
         
         _logger.LogInformation("📋 ViewModel LESPARGOT initialisé");
     }
