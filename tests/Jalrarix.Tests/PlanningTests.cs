@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -253,53 +250,6 @@ public class PlanningTests
             Assert.True(DateTime.UtcNow < end, "délai dépassé");
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
-        }
-    }
-
-    /// <summary>Le vrai stubs/ApiServer, lancé sur un port libre avec son outbox dans un dossier temporaire.</summary>
-    private sealed class StandIn : IDisposable
-    {
-        private Process _process = null!;
-        public string Url { get; private set; } = "";
-        public string Outbox { get; } = Directory.CreateTempSubdirectory("jalrarix-outbox-").FullName;
-
-        public static async Task<StandIn> StartAsync()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var standIn = new StandIn { Url = $"http://127.0.0.1:{port}" };
-            var start = new ProcessStartInfo("dotnet") { ArgumentList = { ApiServerDll(), "--Port", $"{port}", "--OutboxFolder", standIn.Outbox } };
-            standIn._process = Process.Start(start)!;
-            using var http = new HttpClient();
-            await WaitUntil(async () =>
-            {
-                try { return (await http.GetAsync(standIn.Url + "/health")).IsSuccessStatusCode; }
-                catch (HttpRequestException) { return false; }
-            });
-            return standIn;
-        }
-
-        // Bâti avec la solution : <sortie>/ApiServer/bin/<config>/<tfm> ou stubs/ApiServer/bin/<config>/<tfm>
-        private static string ApiServerDll()
-        {
-            var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-            var configAndTfm = Path.Combine(bin.Parent!.Name, bin.Name);
-            for (var dir = bin; dir != null; dir = dir.Parent)
-                foreach (var project in new[] { "ApiServer", "stubs/ApiServer" })
-                {
-                    var dll = Path.Combine(dir.FullName, project, "bin", configAndTfm, "ApiServer.dll");
-                    if (File.Exists(dll)) return dll;
-                }
-            throw new FileNotFoundException("ApiServer.dll");
-        }
-
-        public void Dispose()
-        {
-            if (_process.HasExited) return;
-            _process.Kill(true);
-            _process.WaitForExit();
         }
     }
 }

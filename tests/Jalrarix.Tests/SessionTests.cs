@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -96,69 +93,14 @@ public class SessionTests
     [InlineData("", false)]
     public async Task Update_check_reads_the_latest_version_of_the_server(string latestVersion, bool expected)
     {
-        var port = FreePort();
-        using var server = StartApiServer(port, latestVersion);
-        try
-        {
-            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(5) };
-            await WaitForHealthAsync(http);
-            var updates = new UpdateService(http, NullLogger<UpdateService>.Instance);
+        using var server = await StandIn.StartAsync(latestVersion);
+        using var http = new HttpClient { BaseAddress = new Uri(server.Url), Timeout = TimeSpan.FromSeconds(5) };
+        var updates = new UpdateService(http, NullLogger<UpdateService>.Instance);
 
-            var result = await updates.CheckForUpdateAsync();
+        var result = await updates.CheckForUpdateAsync();
 
-            Assert.Null(result.ErrorMessage);
-            Assert.Equal(expected, result.IsUpdateAvailable);
-            Assert.Equal(expected ? latestVersion : null, result.LatestVersion?.Version);
-        }
-        finally
-        {
-            server.Kill(entireProcessTree: true);
-        }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    /// <summary>Starts the stand-in stubs/ApiServer built beside the tests by the solution.</summary>
-    private static Process StartApiServer(int port, string latestVersion)
-    {
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var (configuration, framework) = (output.Parent!.Name, output.Name);
-        var dll = new[] { "ApiServer", Path.Combine("stubs", "ApiServer") }
-            .SelectMany(project => EnumerateParents(output).Select(dir => Path.Combine(dir.FullName, project, "bin", configuration, framework, "ApiServer.dll")))
-            .FirstOrDefault(File.Exists);
-        Assert.True(dll != null, "ApiServer.dll introuvable : construire la solution (Jalrarix.slnx)");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { dll!, "--Port", port.ToString(), "--LatestVersion", latestVersion, "--OutboxFolder", Path.Combine(TestApp.DataFolder, "outbox") })
-            start.ArgumentList.Add(arg);
-        var process = Process.Start(start)!;
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        return process;
-    }
-
-    private static IEnumerable<DirectoryInfo> EnumerateParents(DirectoryInfo? dir)
-    {
-        for (; dir != null; dir = dir.Parent) yield return dir;
-    }
-
-    private static async Task WaitForHealthAsync(HttpClient http)
-    {
-        for (var attempt = 0; attempt < 150; attempt++)
-        {
-            try
-            {
-                if ((await http.GetAsync("/health")).IsSuccessStatusCode) return;
-            }
-            catch (HttpRequestException) { }
-            await Task.Delay(100);
-        }
-        Assert.Fail("le serveur de substitution ne répond pas");
+        Assert.Null(result.ErrorMessage);
+        Assert.Equal(expected, result.IsUpdateAvailable);
+        Assert.Equal(expected ? latestVersion : null, result.LatestVersion?.Version);
     }
 }
