@@ -507,7 +507,7 @@ public class AuthService : IAuthService
             return null;
         }
 
-        if (DateTime.TryParse(dateStr, out var syncDate))
+        if (DateTime.TryParse(dateStr, null, System.Globalization.DateTimeStyles.RoundtripKind, out var syncDate))
         {
             return syncDate;
         }

@@ -87,7 +87,7 @@ public partial class SettingsWindow : Window
     private TabItem CreatePlanningTab()
     {
         // Item order fixes the index mapping: 0 is Sunday and 1 is Monday. It matches DayOfWeek
-        // values, so FirstDayOfWeekIndex must stay 0 or 1, and reordering the items swaps the
+        // values, so FirstDayOfWeek must stay 0 or 1, and reordering the items swaps the
         // stored meaning.
         var firstDayOfWeek = new ComboBox
         {
@@ -209,7 +209,7 @@ public partial class SettingsWindow : Window
         };
         pickSignatureButton.Click += OnPickSignatureClick;
 
-        // Shown only while SignaturePath is non-null. An empty string would still show the button.
+        // Shown only while SignatureImagePath is non-null. An empty string would still show the button.
         var removeSignatureButton = new Button
         {
             Content = "✖ Supprimer",
@@ -391,7 +391,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     private Border CreateFooter()
     {
-        // Footer status shows whenever StatusMessage is non-null, even when it is empty. The data
+        // Footer status shows whenever SaveStatus is non-null, even when it is empty. The data
         // tab's banner hides on empty strings too.
         var status = CreateStatusBanner("SaveStatus", ObjectConverters.IsNotNull, new Thickness(10, 6, 10, 6));
         status.HorizontalAlignment = HorizontalAlignment.Left;
