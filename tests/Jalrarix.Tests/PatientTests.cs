@@ -36,11 +36,7 @@ public class PatientTests
         return vm;
     }
 
-    internal static async Task UntilAsync(Func<bool> done)
-    {
-        for (var i = 0; i < 150 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
-    }
+    internal static Task UntilAsync(Func<bool> done) => Bilan.Until(done);
 
     private static async Task<PatientsViewModel> ListAsync()
     {

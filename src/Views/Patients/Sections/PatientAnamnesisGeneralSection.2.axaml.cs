@@ -37,7 +37,7 @@ namespace Jalrarix.Views.Patients.Sections
 
         /// <summary>
         /// Builds the whole section in code. Every binding path is resolved against the
-        /// DataContext, which the handlers above expect to be a PatientViewModel.
+        /// DataContext, which the section's handlers expect to be a PatientDetailViewModel.
         /// </summary>
         private static void BuildLayout(IServiceProvider serviceProvider, PatientAnamnesisGeneralSection root)
         {
@@ -212,7 +212,7 @@ namespace Jalrarix.Views.Patients.Sections
                 Spacing = 4,
                 Margin = new Thickness(20, 0, 0, 0)
             };
-            // The correction types are shown only while PorteLunettes is true. Their values stay
+            // The correction types are shown only while HasGlasses is true. Their values stay
             // bound, and are not cleared, when the box is unchecked.
             correctionPanel.Bind(IsVisibleProperty, new Binding("HasGlasses"));
             vision.Children.Add(correctionPanel);

@@ -21,7 +21,7 @@ namespace Jalrarix.Views.Patients.Sections
             {
                 var datePicker = new DatePicker();
                 // The converter is resolved by resource key while the template is being built; if
-                // the key is missing or the resource is not an IValueConverter, the Date binding
+                // the key is missing or the resource is not an IValueConverter, the EndDate binding
                 // gets no converter.
                 var converter = FindMonthYearConverter(GetRoot(serviceProvider));
                 datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("EndDate") { Converter = converter });
@@ -48,7 +48,7 @@ namespace Jalrarix.Views.Patients.Sections
                 comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Specialty") { Mode = BindingMode.TwoWay });
 
                 var root = GetRoot(serviceProvider);
-                // Without a root the combo box still binds two-way to Sujet, but changing the
+                // Without a root the combo box still binds two-way to Specialty, but changing the
                 // discipline no longer runs the section's handler.
                 if (root is not null)
                 {
@@ -60,7 +60,7 @@ namespace Jalrarix.Views.Patients.Sections
                         RoutingStrategies.Direct | RoutingStrategies.Bubble);
                 }
 
-                // The bound Sujet value is matched against these strings, so a stored value must
+                // The bound Specialty value is matched against these strings, so a stored value must
                 // equal one of them exactly to show as selected. Renaming an entry leaves existing
                 // records without a visible selection.
                 comboBox.Items.Add("Pas d'information");
