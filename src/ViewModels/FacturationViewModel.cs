@@ -89,10 +89,10 @@ namespace Jalrarix.ViewModels
             // "All" is always the first entry.
             patients.Insert(0, PatientFilterItem.All);
 
-            AvailablePatientFilters = new ObservableCollection<PatientFilterItem>(patients);
-
             // Restaurer la sélection précédente si le patient est toujours dans la liste
             var previousId = SelectedPatientFilter?.Id;
+            AvailablePatientFilters = new ObservableCollection<PatientFilterItem>(patients);
+
             // Falls back to "All" when the previously chosen patient has no notes in the newly
             // loaded period.
             SelectedPatientFilter = AvailablePatientFilters

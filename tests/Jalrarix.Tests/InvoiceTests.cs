@@ -80,6 +80,27 @@ public class InvoiceTests
     }
 
     [AvaloniaFact]
+    public async Task Chosen_patient_stays_chosen_when_the_month_changes_and_when_an_invoice_is_paid()
+    {
+        await TestSession.SignInAsync();
+        var durand = await NewAppointmentAsync("Durand", AppointmentType.Bilan, 120m, ThisMonth);
+        await NewInvoiceAsync(durand, FactureStatus.Pending);
+        await NewInvoiceAsync(await NewAppointmentAsync("Martin", AppointmentType.Suivi, 45m, ThisMonth), FactureStatus.Pending);
+        var vm = TestSession.Get<FacturationViewModel>();
+        Show(new FacturationView { DataContext = vm });
+        await Settle();
+        vm.SelectedPatientFilter = vm.AvailablePatientFilters.Single(p => p.Id == durand.PatientId);
+
+        vm.SelectedMonthOption = vm.AvailableMonthOptions[0];    // toutes les factures
+        await Settle();
+        Assert.Equal((durand.PatientId, durand.PatientId), (vm.SelectedPatientFilter?.Id, Assert.Single(vm.Rows).PatientId));
+        vm.SelectedRow = vm.Rows.Single();
+        await vm.AcquitterAvecMoyenCommand.ExecuteAsync("Espèces");
+        await Settle();
+        Assert.Equal((durand.PatientId, FactureStatus.Paid), (vm.SelectedPatientFilter?.Id, Assert.Single(vm.Rows).Status));
+    }
+
+    [AvaloniaFact]
     public async Task Paid_by_cheque_stores_method_and_reference_and_unpaid_clears_them()
     {
         await TestSession.SignInAsync();

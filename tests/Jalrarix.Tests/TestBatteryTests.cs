@@ -68,20 +68,23 @@ public class TestBatteryTests
         Assert.Equal((12.00, 1.26), (data.RepetitionOrdi_MotsParMinute, data.RepetitionOrdi_DS));
     }
 
-    /// <summary>5e and 3e reach normed grades (gaps/C §6.12): 5e → 4e (Jan–Aug) or 6e, 3e → 2nde (Jan–Aug) or 4e.</summary>
+    /// <summary>5e and 3e reach normed grades (gaps/C §6.12): 5e → 4e (Jan–Aug) or 6e, 3e → 2nde (Jan–Aug) or 4e.
+    /// BHK/Copie keeps the pupil's own grade, whose norm counts characters.</summary>
     [AvaloniaTheory]
-    [InlineData(SchoolGrade.Cinquieme, -2.19, -1.63)]
-    [InlineData(SchoolGrade.Troisieme, -3.71, -2.19)]
-    public async Task Evic_scores_5e_and_3e_against_a_neighbouring_grade(SchoolGrade grade, double dsJanuaryToAugust, double dsSeptemberToDecember)
+    [InlineData(SchoolGrade.Cinquieme, -2.19, -1.63, 371)]
+    [InlineData(SchoolGrade.Troisieme, -3.71, -2.19, 430)]
+    public async Task Evic_scores_5e_and_3e_against_a_neighbouring_grade(SchoolGrade grade, double dsJanuaryToAugust, double dsSeptemberToDecember, int bhkCopieMean)
     {
         var (window, _) = await OpenFromAssessmentAsync("EVIC", grade);
         var vm = (EvicTestViewModel)window.DataContext!;
         vm.DicteeOrdiDureeSecondes = 60;
         vm.DicteeOrdiNombreCaracteres = 48;
         vm.RepetitionOrdiNombreMots = 36;
+        vm.BhkCopieOrdiNombreCaracteres = bhkCopieMean;
 
         Assert.Equal(DateTime.Now.Month <= 8 ? dsJanuaryToAugust : dsSeptemberToDecember, vm.DicteeOrdiDS);
         Assert.NotEqual("Erreur de calcul", vm.RepetitionOrdiInterpretation);
+        Assert.Equal((0.00, "dans la moyenne"), (vm.BhkCopieOrdiDS, vm.BhkCopieOrdiInterpretation));
         Assert.True(vm.ShowClassAdjustmentWarning);
         ((Window)window.Owner!).Close();
     }

@@ -140,7 +140,7 @@ public class EvicCalculator
     {
         // Unlike the other two tests, no month-based grade adjustment is applied, matching the
         // BHK/Copie branch of CheckClassAdjustment. Example: 450 characters gives 450 × 10 / 300 =
-        // 15.00.
+        // 15.00. The CP–3e norms count characters, only the Seconde norm is in words per minute.
         try
         {
             // 5 minutes fixe pour tous les niveaux CP-CM2
@@ -170,7 +170,7 @@ public class EvicCalculator
             );
             
             double ds = Math.Round(
-                EvicFormulas.CalculateDS(scoreMotsParMin, moyenne, ecartType),
+                EvicFormulas.CalculateDS(schoolGrade == SchoolGrade.Seconde ? scoreMotsParMin : nombreCaracteres, moyenne, ecartType),
                 2
             );
 
