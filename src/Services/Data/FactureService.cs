@@ -234,10 +234,10 @@ public class FactureService : IFactureService
         {
             var connection = _databaseService.GetConnection();
 
-            // Récupérer les paramètres praticien
+            // Récupérer les paramètres praticien et incrémenter le compteur en une seule instruction
             var settings = await connection.QuerySingleOrDefaultAsync<(string InvoicePrefix, int NextInvoiceNumber)>(
-                "SELECT InvoicePrefix, NextInvoiceNumber FROM PractitionerSettings WHERE UserProfileId = @Id",
-                new { Id = userProfileId.ToString() });
+                "UPDATE PractitionerSettings SET NextInvoiceNumber = CASE WHEN NextInvoiceNumber > 0 THEN NextInvoiceNumber + 1 ELSE 2 END, UpdatedAt = @UpdatedAt WHERE UserProfileId = @Id RETURNING InvoicePrefix, NextInvoiceNumber - 1",
+                new { Id = userProfileId.ToString(), UpdatedAt = DateTime.UtcNow.ToString("o") });
 
             var prefix = settings.InvoicePrefix ?? "FACT";
             // Example: prefix FACT and counter 7 give FACT-<year>-007. D3 only pads, so 1234 gives
@@ -248,11 +248,6 @@ public class FactureService : IFactureService
 
             // Format : PREFIX-ANNEE-COMPTEUR  ex: FACT-2025-001
             var invoiceNumber = $"{prefix}-{year}-{nextNumber:D3}";
-
-            // Incrémenter le compteur
-            await connection.ExecuteAsync(
-                "UPDATE PractitionerSettings SET NextInvoiceNumber = @Next, UpdatedAt = @UpdatedAt WHERE UserProfileId = @Id",
-                new { Id = userProfileId.ToString(), Next = nextNumber + 1, UpdatedAt = DateTime.UtcNow.ToString("o") });
 
             _logger.LogInformation("Numéro de facture généré : {Number}", invoiceNumber);
             return invoiceNumber;
