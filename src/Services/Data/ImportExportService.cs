@@ -5,6 +5,7 @@ using Jalrarix.Core;
 using Jalrarix.Services.Interfaces;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
+using SqlCipherExport;
 
 namespace Jalrarix.Services.Data;
 
@@ -252,7 +253,7 @@ public class ImportExportService : IImportExportService
 
             // 6. Fermer la connexion
             _logger.LogInformation("Fermeture de la connexion DB...");
-            // Closed before the rekey and the file replacement, so the local file is not held open
+            // Closed before the re-encryption and the file replacement, so the local file is not held open
             // while it is overwritten.
             await _databaseService.CloseAsync();
 
@@ -260,7 +261,7 @@ public class ImportExportService : IImportExportService
             _logger.LogInformation("Re-chiffrement de la DB importée...");
             string newPassword = _securityService.GenerateSecurePassword(32);
 
-            // The rekey runs on the extracted copy, before that copy replaces the local file.
+            // The re-encryption runs on the extracted copy, before that copy replaces the local file.
             await ReEncryptDatabaseAsync(importedDbPath, newPassword);
             _logger.LogInformation("DB importée re-chiffrée avec succès");
 
@@ -362,7 +363,7 @@ public class ImportExportService : IImportExportService
     }
 
     /// <summary>
-    /// Re-chiffre une DB en clair avec un nouveau mot de passe via PRAGMA rekey,
+    /// Re-chiffre une DB en clair avec un nouveau mot de passe via sqlcipher_export vers une copie chiffrée,
     /// en utilisant une connexion directe (pas le SqliteConnectionFactory pool).
     /// </summary>
     private async Task ReEncryptDatabaseAsync(string plainDbPath, string newPassword)
@@ -372,19 +373,22 @@ public class ImportExportService : IImportExportService
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = plainDbPath,
-            Mode = SqliteOpenMode.ReadWrite,
+            Mode = SqliteOpenMode.ReadWriteCreate,
             Cache = SqliteCacheMode.Shared
         };
 
         // Connexion directe, hors pool
+        string encryptedPath = plainDbPath + ".enc";
         await using var conn = new SqliteConnection(builder.ToString() + ";Pooling=false");
         await conn.OpenAsync();
+        conn.AddSqlCipherExport();
 
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"PRAGMA rekey = '{EscapeSql(newPassword)}';";
+        cmd.CommandText = $"ATTACH DATABASE '{EscapeSql(encryptedPath)}' AS ergo_reencrypt KEY '{EscapeSql(newPassword)}'; SELECT sqlcipher_export('ergo_reencrypt'); DETACH DATABASE ergo_reencrypt;";
         await cmd.ExecuteNonQueryAsync();
 
         await conn.CloseAsync();
+        File.Move(encryptedPath, plainDbPath, overwrite: true);
     }
 
     /// <summary>
