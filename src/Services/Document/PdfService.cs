@@ -52,6 +52,7 @@ public class PdfService : IPdfService
         // ✅ Validation et calcul de la couleur avant génération
         var primary = practitioner.PdfPrimaryColor?.Length == 7 
             && practitioner.PdfPrimaryColor.StartsWith('#') 
+            && practitioner.PdfPrimaryColor.Skip(1).All(Uri.IsHexDigit)
             ? practitioner.PdfPrimaryColor 
             : "#1565C0";
 
