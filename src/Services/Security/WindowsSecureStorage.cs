@@ -212,9 +212,9 @@ public class WindowsSecureStorage : ISecureStorage
         catch (Exception ex)
         {
             _logger.LogError(ex, "Erreur lors du chargement de l'index des comptes");
-            // Any failure yields an empty index rather than an exception. AddAccountToIndexAsync
-            // would then save an index holding only the new entry.
-            return new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+            // A load failure is rethrown so that AddAccountToIndexAsync never saves an index
+            // holding only the new entry.
+            throw;
         }
     }
 
@@ -403,7 +403,8 @@ public class WindowsSecureStorage : ISecureStorage
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "❌ Erreur lors du chargement de l'entropy : {Message}. Regénération...", ex.Message);
+                _logger.LogError(ex, "❌ Erreur lors du chargement de l'entropy : {Message}", ex.Message);
+                throw;
             }
         }
         else
