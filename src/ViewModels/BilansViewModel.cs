@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Jalrarix.Services.Interfaces;
@@ -65,9 +66,9 @@ public partial class BilansViewModel : ViewModelBase, IDisposable
 
         // Initialiser le timer de debounce (300ms)
         _searchDebounceTimer = new System.Timers.Timer(300);
-        // Elapsed is raised on a thread-pool thread, so the search runs off the UI thread; the
+        // Elapsed is raised on a thread-pool thread, so the search is dispatched to the UI thread; the
         // handler is async void, so its exceptions are not seen here.
-        _searchDebounceTimer.Elapsed += async (s, e) => await PerformSearchAsync();
+        _searchDebounceTimer.Elapsed += async (s, e) => await Dispatcher.UIThread.InvokeAsync(PerformSearchAsync);
         // A single firing per Start: typing "abc" with 100 ms between keys gives one search, 300
         // ms after the "c".
         _searchDebounceTimer.AutoReset = false;
