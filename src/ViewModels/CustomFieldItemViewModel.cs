@@ -25,6 +25,8 @@ namespace Jalrarix.ViewModels
         /// </summary>
         public List<string> SelectOptions { get; }
 
+        private bool _isLoading;
+
         // Valeurs typées
         [ObservableProperty]
         private string _value = string.Empty;
@@ -52,9 +54,11 @@ namespace Jalrarix.ViewModels
                     .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .ToList();
 
-            // ValueEntity is already set, so any property this changes runs its handler, rewriting
-            // ValueEntity.Value in normalized form and updating UpdatedAt.
+            // ValueEntity is already set, but the handlers are suppressed while loading, so the
+            // stored value and UpdatedAt are left untouched.
+            _isLoading = true;
             LoadValue();
+            _isLoading = false;
         }
 
         private void LoadValue()
@@ -137,7 +141,7 @@ namespace Jalrarix.ViewModels
 
         partial void OnValueChanged(string value)
         {
-            if (ValueEntity is not null)
+            if (ValueEntity is not null && !_isLoading)
             {
                 ValueEntity.Value = value;
                 ValueEntity.UpdatedAt = DateTime.UtcNow;
@@ -146,7 +150,7 @@ namespace Jalrarix.ViewModels
 
         partial void OnNumericValueChanged(decimal? value)
         {
-            if (ValueEntity is not null)
+            if (ValueEntity is not null && !_isLoading)
             {
                 ValueEntity.Value = value?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
                 ValueEntity.UpdatedAt = DateTime.UtcNow;
@@ -155,7 +159,7 @@ namespace Jalrarix.ViewModels
 
         partial void OnBoolValueChanged(bool value)
         {
-            if (ValueEntity is not null)
+            if (ValueEntity is not null && !_isLoading)
             {
                 ValueEntity.Value = value.ToString().ToLower();
                 ValueEntity.UpdatedAt = DateTime.UtcNow;
@@ -164,7 +168,7 @@ namespace Jalrarix.ViewModels
 
         partial void OnDateValueChanged(DateTimeOffset? value)
         {
-            if (ValueEntity is not null)
+            if (ValueEntity is not null && !_isLoading)
             {
                 ValueEntity.Value = value?.DateTime.ToString("o") ?? string.Empty;
                 ValueEntity.UpdatedAt = DateTime.UtcNow;
