@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Jalrarix.ViewModels
@@ -227,6 +228,10 @@ namespace Jalrarix.ViewModels
         /// the window.
         /// </summary>
         private DateTime _lastAutoSave = DateTime.MinValue;
+
+        private readonly SemaphoreSlim _saveLock = new(1, 1);
+
+        private int _changeVersion;
 
         #endregion
 
@@ -470,6 +475,8 @@ namespace Jalrarix.ViewModels
                     return;
                 }
 
+                Interlocked.Increment(ref _changeVersion);
+
                 // Marquer dirty pour toute autre propriété (modification utilisateur)
                 // IsDirty est un indicateur visuel uniquement, la sauvegarde est toujours active
                 if (!IsDirty)
@@ -551,6 +558,8 @@ namespace Jalrarix.ViewModels
         [RelayCommand]
         public async Task<bool> SaveAsync()
         {
+            await _saveLock.WaitAsync();
+            var changeVersionAtStart = Volatile.Read(ref _changeVersion);
             try
             {
                 _logger.LogInformation("💾 Début sauvegarde patient...");
@@ -731,7 +740,10 @@ namespace Jalrarix.ViewModels
                 await SaveCustomFieldsAsync();
 
                 // Réinitialiser IsDirty après sauvegarde
-                ResetIsDirty();
+                if (Volatile.Read(ref _changeVersion) == changeVersionAtStart)
+                {
+                    ResetIsDirty();
+                }
 
                 // Mettre à jour statut sauvegarde
                 IsSaving = false;
@@ -752,6 +764,10 @@ namespace Jalrarix.ViewModels
                 LastSaveStatus = "❌ Erreur de sauvegarde";
 
                 return false;
+            }
+            finally
+            {
+                _saveLock.Release();
             }
         }
 
