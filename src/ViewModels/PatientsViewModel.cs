@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -16,6 +17,7 @@ namespace Jalrarix.ViewModels
         private readonly IPatientService _patientService;
         private readonly IServiceProvider _serviceProvider;
         private readonly ILogger<PatientsViewModel> _logger;
+        private CancellationTokenSource? _searchCts;
 
         [ObservableProperty]
         private ObservableCollection<PatientItemViewModel> _patients = new();
@@ -42,12 +44,22 @@ namespace Jalrarix.ViewModels
             // list is filled and any failure only appears through ErrorMessage.
             LoadPatientsAsync();
 
-            // Every SearchText change starts its own 300 ms wait followed by a search.
+            // Every SearchText change cancels the pending wait and starts a new 300 ms wait followed by a search.
             PropertyChanged += async (s, e) =>
             {
                 if (e.PropertyName == nameof(SearchText))
                 {
-                    await Task.Delay(300);
+                    _searchCts?.Cancel();
+                    _searchCts?.Dispose();
+                    var cts = _searchCts = new CancellationTokenSource();
+                    try
+                    {
+                        await Task.Delay(300, cts.Token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        return;
+                    }
                     await SearchPatientsAsync();
                 }
             };
@@ -99,7 +111,9 @@ namespace Jalrarix.ViewModels
 
                 _logger.LogInformation("🔍 Recherche : {SearchText}", SearchText);
 
-                var patients = await _patientService.SearchAsync(SearchText);
+                var query = SearchText;
+                var patients = await _patientService.SearchAsync(query);
+                if (query != SearchText) return;
 
                 Patients.Clear();
                 // Results are sorted by last name, then first name, to match the order of the full
