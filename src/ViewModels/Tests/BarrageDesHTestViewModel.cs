@@ -31,6 +31,7 @@ public partial class BarrageDesHTestViewModel : ViewModelBase
     #region State Flags
 
     private bool _isLoading;
+    private Guid _patientId;
 
     #endregion
 
@@ -128,7 +129,7 @@ public partial class BarrageDesHTestViewModel : ViewModelBase
             // 1. Préparer les données du test
             var testData = new BarrageDesHTestData
             {
-                PatientId = _testResultId,
+                PatientId = _patientId,
                 SchoolGrade = SchoolGrade,
                 Gender = Gender,
                 ClassAdjustmentApplied = false,
@@ -251,6 +252,7 @@ public partial class BarrageDesHTestViewModel : ViewModelBase
                 throw new InvalidOperationException($"Patient introuvable : {assessment.PatientId}");
 
             // 4. Préremplir depuis Patient
+            _patientId = assessment.PatientId;
             SchoolGrade = patient.SchoolGrade;
             Gender = patient.Gender;
             PatientName = $"{patient.FirstName} {patient.LastName}";
