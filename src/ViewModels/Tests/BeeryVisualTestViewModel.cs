@@ -25,6 +25,7 @@ public partial class BeeryVisualTestViewModel : ViewModelBase
     private readonly Guid _testResultId;
 
     private bool _isLoading;
+    private Guid _patientId;
 
     /// <summary>
     /// Titre du test
@@ -177,6 +178,7 @@ public partial class BeeryVisualTestViewModel : ViewModelBase
             {
                 throw new InvalidOperationException($"Patient introuvable : {assessment.PatientId}");
             }
+            _patientId = assessment.PatientId;
 
             // 4. Données patient
             PatientName = $"{patient.FirstName} {patient.LastName}";
@@ -346,7 +348,7 @@ public partial class BeeryVisualTestViewModel : ViewModelBase
 
             var data = new BeeryVisualTestData
             {
-                PatientId = _testResultId,
+                PatientId = _patientId,
                 PatientAgeYears = PatientAgeYears,
                 PatientAgeMonths = PatientAgeMonths,
                 RawScore = RawScore,
