@@ -640,7 +640,7 @@ public partial class EspargotTestViewModel : ViewModelBase
             var data = new EspargotTestData
             {
                 // Classe scolaire et ajustements
-                PatientId = testResult.AssessmentId,
+                PatientId = assessment != null ? assessment.PatientId : default,
                 SchoolGrade = SchoolGrade,
                 ClassAdjustmentApplied = needsAdjustment,
                 ClassAdjustmentReason = reason,
