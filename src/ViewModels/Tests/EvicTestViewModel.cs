@@ -374,11 +374,13 @@ public partial class EvicTestViewModel : ViewModelBase
         // announced by hand.
         OnPropertyChanged(nameof(TestTitle));
         // Every grade change overwrites all three durations, including one the user has typed.
-        // Only the dictée duration has a change handler, so only the dictée result is recomputed
-        // here outside loading. The repetition and copy results keep values computed for the
-        // previous grade.
+        // Outside loading, all three results are then recomputed for the new grade.
         SetDefaultDurations();
         CheckClassAdjustment();
+        if (!_isLoading)
+        {
+            RecalculateAll();
+        }
     }
 
     partial void OnDicteeOrdiNombreCaracteresChanged(int value)
