@@ -26,6 +26,7 @@ public partial class ManosTestViewModel : ViewModelBase
 
     private readonly Guid _testResultId;
     private bool _isLoading = false;
+    private Guid _patientId;
 
     // ================================================================
     // PROPRIETES OBSERVABLES
@@ -100,6 +101,8 @@ public partial class ManosTestViewModel : ViewModelBase
             var patient = await _patientService.GetByIdAsync(assessment.PatientId);
             if (patient == null)
                 throw new InvalidOperationException($"Patient introuvable : {assessment.PatientId}");
+
+            _patientId = assessment.PatientId;
 
             // Simplifier : on utilise directement le champ SchoolGrade du Patient (enum)
             SchoolGrade = patient.SchoolGrade;
@@ -274,7 +277,7 @@ public partial class ManosTestViewModel : ViewModelBase
             // every item starts unchecked.
             var data = new ManosTestData
             {
-                PatientId = _testResultId,
+                PatientId = _patientId,
                 SchoolGrade = SchoolGrade,
                 Gender = Gender,
                 NotesComplementaires = NotesComplementaires,
