@@ -952,10 +952,16 @@ public partial class AssessmentDetailWindow : Window
             var progressTask = progressDialog.ShowAsync();
 
             // Exporter le bilan
-            var success = await wordExportService.ExportAssessmentAsync(assessmentId, result);
-
-            // Fermer le dialog de progression
-            progressDialog.Hide();
+            bool success;
+            try
+            {
+                success = await wordExportService.ExportAssessmentAsync(assessmentId, result);
+            }
+            finally
+            {
+                // Fermer le dialog de progression
+                progressDialog.Hide();
+            }
 
             // The progress dialog was shown without awaiting, so the export ran while it was
             // visible. It is hidden before either outcome dialog appears.
