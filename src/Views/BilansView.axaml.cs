@@ -134,10 +134,16 @@ public partial class BilansView : UserControl
             _ = progressDialog.ShowAsync();
 
             // Export du bilan
-            var success = await wordExportService.ExportAssessmentAsync(assessmentId, result);
-
-            // Fermer le dialog de progression
-            progressDialog.Hide();
+            bool success;
+            try
+            {
+                success = await wordExportService.ExportAssessmentAsync(assessmentId, result);
+            }
+            finally
+            {
+                // Fermer le dialog de progression
+                progressDialog.Hide();
+            }
 
             // The progress dialog is already hidden at this point, whatever the outcome.
             if (success)
