@@ -406,11 +406,13 @@ public partial class PlanningView : UserControl
 
             foreach (var (vm, col, colCount) in apptLayouts)
             {
-                double startY  = HourToPixel(vm.StartTime.Hour, dayStart, dayEnd)
-                               + (vm.StartTime.Minute / 60.0) * _hourHeightNormal;
+                int    startMinOfDay = vm.StartTime.Hour * 60 + vm.StartTime.Minute;
+                double startY  = AdaptiveMinutesToPixel(startMinOfDay, dayStart, dayEnd);
                 // Short appointments still get at least MinSlotHeight so they stay clickable and
                 // readable.
-                double height  = Math.Max(vm.DurationMinutes / 60.0 * _hourHeightNormal, MinSlotHeight);
+                double height  = Math.Max(
+                    AdaptiveMinutesToPixel(startMinOfDay + vm.DurationMinutes, dayStart, dayEnd) - startY,
+                    MinSlotHeight);
 
                 // Stored on the slot view model; the drag ghost takes its height from
                 // HeightPixels.
@@ -1019,6 +1021,22 @@ public partial class PlanningView : UserControl
         // times inside the normal range. The drag and hover callers clamp to that range before
         // calling.
         return HourToPixel(h, dayStart, dayEnd) + (m / 60.0) * _hourHeightNormal;
+    }
+
+    /// <summary>
+    /// Convertit un total de minutes depuis minuit en pixel Y, avec l'échelle de la zone concernée.
+    /// </summary>
+    private double AdaptiveMinutesToPixel(double totalMinutes, int dayStart, int dayEnd)
+    {
+        double hours      = totalMinutes / 60.0;
+        double topEdge    = dayStart * HourHeightCompact;
+        double bottomEdge = topEdge + (dayEnd - dayStart) * _hourHeightNormal;
+
+        if (hours <= dayStart)
+            return hours * HourHeightCompact;
+        if (hours <= dayEnd)
+            return topEdge + (hours - dayStart) * _hourHeightNormal;
+        return bottomEdge + (hours - dayEnd) * HourHeightCompact;
     }
 
     // ── Ouverture RDV (événements déclenchés par le ViewModel) ──────
