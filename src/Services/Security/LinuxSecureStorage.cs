@@ -52,21 +52,15 @@ public class LinuxSecureStorage : ISecureStorage
 
     public async Task<Dictionary<string, Guid>> LoadAccountsIndexAsync()
     {
-        // Comme WindowsSecureStorage : index absent ou illisible → index vide
-        try
-        {
-            var indexJson = await LoadAsync("accounts_index");
-            if (string.IsNullOrEmpty(indexJson))
-                return new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
-
-            return new Dictionary<string, Guid>(
-                JsonSerializer.Deserialize<Dictionary<string, Guid>>(indexJson) ?? new Dictionary<string, Guid>(),
-                StringComparer.OrdinalIgnoreCase);
-        }
-        catch (Exception)
-        {
+        // Comme WindowsSecureStorage : index absent → index vide ; index illisible → exception,
+        // pour qu'AddAccountToIndexAsync n'enregistre jamais un index réduit au nouveau compte
+        var indexJson = await LoadAsync("accounts_index");
+        if (string.IsNullOrEmpty(indexJson))
             return new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
-        }
+
+        return new Dictionary<string, Guid>(
+            JsonSerializer.Deserialize<Dictionary<string, Guid>>(indexJson) ?? new Dictionary<string, Guid>(),
+            StringComparer.OrdinalIgnoreCase);
     }
 
     public async Task SaveAccountsIndexAsync(Dictionary<string, Guid> index)
