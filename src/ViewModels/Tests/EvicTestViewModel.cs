@@ -27,6 +27,7 @@ public partial class EvicTestViewModel : ViewModelBase
 
     // === FLAG DE CHARGEMENT ===
     private bool _isLoading = false;
+    private Guid _patientId;
 
     // === INFORMATIONS PATIENT ===
     
@@ -299,6 +300,7 @@ public partial class EvicTestViewModel : ViewModelBase
                 _logger.LogError("❌ Patient {PatientId} introuvable", assessment.PatientId);
                 return;
             }
+            _patientId = assessment.PatientId;
 
             // Mettre à jour informations patient
             PatientName = $"{patient.FirstName} {patient.LastName}";
@@ -661,7 +663,7 @@ public partial class EvicTestViewModel : ViewModelBase
             // Sérialiser données en JSON
             var evicData = new EvicTestData
             {
-                PatientId = testResult.AssessmentId,
+                PatientId = _patientId,
                 SchoolGrade = SchoolGrade,
                 Gender = Gender,
                 
