@@ -106,12 +106,14 @@ public class AssessmentTests : IDisposable
         var id = vm.AssessmentId!.Value;
         vm.Status = AssessmentStatus.Completed;
         vm.DiagnosticObjectives = "Vitesse d'écriture";
+        vm.Title += " (reprise)";
         Bilan.Click(Bilan.Button(window, "✓ Valider"));
         await Bilan.Until(() => !window.IsVisible);
 
         var edit = TestSession.Get<AssessmentDetailViewModel>();
         await edit.InitializeAsync(id);
         Assert.StartsWith("Martin Léa - Bilan d'ergothérapie du ", edit.Title);
+        Assert.EndsWith(" (reprise)", edit.Title);
         Assert.Equal("Léa", edit.SelectedPatient!.FirstName);
         Assert.Equal((AssessmentStatus.Completed, "Vitesse d'écriture"), (edit.Status, edit.DiagnosticObjectives));
 

@@ -74,6 +74,7 @@ public class ScoringTests : IDisposable
         Assert.Equal((8.00, 1.27, "moyenne haute"), (data.Dictee_MotsParMinute, data.Dictee_DS, data.Dictee_Interpretation));
         Assert.Equal((12.00, 1.26, "moyenne haute"), (data.Repetition_MotsParMinute, data.Repetition_DS, data.Repetition_Interpretation));
         Assert.True(data.ClassAdjustmentApplied);
+        Assert.Equal(bilan.Vm.PatientId, data.PatientId);
         Assert.Contains("=== TEST LESPARGOT ===", saved.GeneratedAnalysis);
         Assert.NotNull(saved.CompletedAt);
     }

@@ -38,7 +38,7 @@ public class TestBatteryTests
         return (Assert.Single(owner.OwnedWindows), assessment.Id);
     }
 
-    /// <summary>Presses the window's "Enregistrer" button and returns the stored TestData once the window has closed.</summary>
+    /// <summary>Presses the window's "Enregistrer" button and returns the stored TestData once the window has closed; it must name the bilan's patient.</summary>
     private static async Task<T> SaveAsync<T>(Window window, Guid assessmentId)
     {
         var (owner, closed) = ((Window)window.Owner!, new TaskCompletionSource());
@@ -49,6 +49,8 @@ public class TestBatteryTests
         owner.Close();
         var result = Assert.Single(await TestSession.Get<ITestResultService>().GetByAssessmentIdAsync(assessmentId));
         Assert.NotNull(result.CompletedAt);
+        var assessment = await TestSession.Get<IAssessmentService>().GetByIdAsync(assessmentId);
+        Assert.Equal(assessment!.PatientId, JsonSerializer.Deserialize<JsonElement>(result.TestData).GetProperty("PatientId").GetGuid());
         return JsonSerializer.Deserialize<T>(result.TestData)!;
     }
 
@@ -86,6 +88,9 @@ public class TestBatteryTests
         Assert.NotEqual("Erreur de calcul", vm.RepetitionOrdiInterpretation);
         Assert.Equal((0.00, "dans la moyenne"), (vm.BhkCopieOrdiDS, vm.BhkCopieOrdiInterpretation));
         Assert.True(vm.ShowClassAdjustmentWarning);
+        // A later grade change scores the copy again, on the other grade's norms.
+        vm.SchoolGrade = grade == SchoolGrade.Cinquieme ? SchoolGrade.Troisieme : SchoolGrade.Cinquieme;
+        Assert.NotEqual(0.00, vm.BhkCopieOrdiDS);
         ((Window)window.Owner!).Close();
     }
 
