@@ -631,7 +631,7 @@ public class App : Application
         });
         
         // ====================================================================
-        // DATA SERVICES (NOUVEAUX - Phase 2)
+        // DATA SERVICES
         // ====================================================================
         
         // Services Patients

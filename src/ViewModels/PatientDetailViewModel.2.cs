@@ -207,7 +207,7 @@ namespace Jalrarix.ViewModels
 
         #endregion
 
-        #region Collections (NOUVEAU - PHASE 1A)
+        #region Collections
 
         [ObservableProperty]
         private ObservableCollection<AntecedentMedical> _antecedentsMedicaux = new();
@@ -353,7 +353,7 @@ namespace Jalrarix.ViewModels
             // Mapper Patient entity → ViewModel properties
             MapPatientToViewModel(_patient);
 
-            // Charger les collections (PHASE 1A - dernière tâche)
+            // Charger les collections
             await LoadCollectionsAsync();
 
             _logger.LogInformation("✅ Patient chargé : {FullName}", _patient.GetFullName());
@@ -384,10 +384,10 @@ namespace Jalrarix.ViewModels
             Address = string.Empty;
             Notes = string.Empty;
 
-            // Initialiser collections (NOUVEAU - PHASE 1A)
+            // Initialiser collections
             InitializeCollections();
 
-            // ✅ PHASE 3C: Initialiser champs anamnèse
+            // Initialiser champs anamnèse
             InitializeAnamnesisDefaults();
 
             _logger.LogDebug("✨ Valeurs par défaut initialisées");
@@ -568,7 +568,7 @@ namespace Jalrarix.ViewModels
                 IsSaving = true;
                 LastSaveStatus = "💾 Sauvegarde automatique...";
 
-                // ✅ PHASE 16: Réinitialiser erreurs de validation et message d'erreur
+                // Réinitialiser erreurs de validation et message d'erreur
                 FirstNameError = null;
                 // Errors are cleared on every attempt so messages from a previous save do not
                 // linger. These properties are ignored by the dirty handler, so clearing them does

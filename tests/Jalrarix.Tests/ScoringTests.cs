@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Jalrarix.Tests;
 
-/// <summary>Each test window, opened from the bilan, given items from gaps/C §7, saves its scores in TestResult.</summary>
+/// <summary>Each test window, opened from the bilan, given its items, saves its scores in TestResult.</summary>
 public class ScoringTests : IDisposable
 {
     public void Dispose() => Bilan.CloseAll();

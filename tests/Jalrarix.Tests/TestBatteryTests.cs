@@ -70,7 +70,7 @@ public class TestBatteryTests
         Assert.Equal((12.00, 1.26), (data.RepetitionOrdi_MotsParMinute, data.RepetitionOrdi_DS));
     }
 
-    /// <summary>5e and 3e reach normed grades (gaps/C §6.12): 5e → 4e (Jan–Aug) or 6e, 3e → 2nde (Jan–Aug) or 4e.
+    /// <summary>5e and 3e reach normed grades: 5e → 4e (Jan–Aug) or 6e, 3e → 2nde (Jan–Aug) or 4e.
     /// BHK/Copie keeps the pupil's own grade, whose norm counts characters.</summary>
     [AvaloniaTheory]
     [InlineData(SchoolGrade.Cinquieme, -2.19, -1.63, 371)]

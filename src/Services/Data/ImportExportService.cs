@@ -10,8 +10,8 @@ using SqlCipherExport;
 namespace Jalrarix.Services.Data;
 
 /// <summary>
-/// Service responsable de l'export/import complet du profil utilisateur
-/// (Blueprint §9). Le fichier .ergo est un ZIP standard contenant la DB exportée
+/// Service responsable de l'export/import complet du profil utilisateur.
+/// Le fichier .ergo est un ZIP standard contenant la DB exportée
 /// en clair (data.db), un manifest.json en clair et un fichier signature.png optionnel.
 /// </summary>
 public class ImportExportService : IImportExportService

@@ -13,7 +13,7 @@ using System.Text.Json;
 namespace Jalrarix.ViewModels.Tests;
 
 /// <summary>
-/// ViewModel pour le test Barrage des H (§4.2.5).
+/// ViewModel pour le test Barrage des H.
 /// </summary>
 public partial class BarrageDesHTestViewModel : ViewModelBase
 {
@@ -118,7 +118,7 @@ public partial class BarrageDesHTestViewModel : ViewModelBase
     [RelayCommand]
     private async Task SaveAsync()
     {
-        // Sauvegarder le résultat du test Barrage des H (§4.2.5)
+        // Sauvegarder le résultat du test Barrage des H
         try
         {
             _logger.LogInformation(
@@ -475,7 +475,7 @@ public partial class BarrageDesHTestViewModel : ViewModelBase
     #region Static Helpers
 
     /// <summary>
-    /// §4.2.5 : les classes au-delà du CM2 passent le test avec les normes CM2.
+    /// Les classes au-delà du CM2 passent le test avec les normes CM2.
     /// </summary>
     private static bool IsGradeAdaptedToCM2(SchoolGrade grade)
     {
