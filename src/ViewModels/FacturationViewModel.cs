@@ -106,7 +106,7 @@ namespace Jalrarix.ViewModels
         /// <summary>
         /// Recharge les factures après un changement de filtre mois.
         /// </summary>
-        private async Task ApplyShowAllAsync()
+        private async Task ReloadFacturesAsync()
         {
             try
             {
@@ -285,9 +285,9 @@ namespace Jalrarix.ViewModels
             // is done once by InitializeAsync.
             if (!_isInitialized) return;
             _logger.LogInformation("Filtre mois changé : {Label} → rechargement", value?.Label ?? "Toutes");
-            // Fire-and-forget. ApplyShowAllAsync catches its own exceptions, so none escape this
+            // Fire-and-forget. ReloadFacturesAsync catches its own exceptions, so none escape this
             // handler.
-            _ = ApplyShowAllAsync();
+            _ = ReloadFacturesAsync();
         }
 
         // ── Changement statut → re-filtrage mémoire ────────────────────────────

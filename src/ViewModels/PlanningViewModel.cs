@@ -158,12 +158,12 @@ public partial class PlanningViewModel : ViewModelBase
         {
             // The end bound is exclusive: the following Monday at 00:00. Both bounds go to UTC for
             // the query, and the per-day filter below converts StartTime back to local time.
-            var lastDay = CurrentWeekStart.AddDays(7);  // lundi suivant 00:00
+            var nextMonday = CurrentWeekStart.AddDays(7);  // lundi suivant 00:00
 
             // Charger les rendez-vous de la semaine
             var appointments = await _appointmentService.GetByWeekAsync(
                 CurrentWeekStart.ToUniversalTime(),
-                lastDay.ToUniversalTime());
+                nextMonday.ToUniversalTime());
 
             // Charger tous les patients pour affichage enrichi
             var patients = await _patientService.GetAllAsync();

@@ -212,8 +212,8 @@ namespace Jalrarix.ViewModels.Bilans;
                 }
                 else
                 {
-                    var lastFields = string.Join(", ", missingFields.Take(missingFields.Count - 1));
-                    LastSaveStatus = $"❌ Les champs {lastFields} et {missingFields.Last()} ne sont pas renseignés";
+                    var allButLast = string.Join(", ", missingFields.Take(missingFields.Count - 1));
+                    LastSaveStatus = $"❌ Les champs {allButLast} et {missingFields.Last()} ne sont pas renseignés";
                 }
 
                 return false;
@@ -829,10 +829,10 @@ namespace Jalrarix.ViewModels.Bilans;
             var evaluated  = data.Exercices.Where(e => e.Resultat != ManosResultat.NonEvalue).ToList();
             if (!evaluated.Any()) return null;
 
-            var caSucces   = evaluated.Count(e => e.Resultat == ManosResultat.Reussite);
-            var caTotal    = evaluated.Count;
+            var successCount   = evaluated.Count(e => e.Resultat == ManosResultat.Reussite);
+            var evaluatedCount = evaluated.Count;
 
-            return $"D'après les résultats du MAN.OS, {firstName} a réussi {caSucces} exercice(s) sur {caTotal} évalué(s).";
+            return $"D'après les résultats du MAN.OS, {firstName} a réussi {successCount} exercice(s) sur {evaluatedCount} évalué(s).";
         }
         catch (Exception ex)
         {
