@@ -273,8 +273,7 @@ public partial class PatientDetailViewModel
             }
 
             // 📖 Charger l'anamnèse (singleton 1:1)
-            var anamnesisEntity = await _patientService.GetAnamnesisAsync(PatientId.Value);
-            Anamnesis = anamnesisEntity;
+            Anamnesis = await _patientService.GetAnamnesisAsync(PatientId.Value);
             MapAnamnesisToViewModel(Anamnesis);
 
             _logger.LogInformation(

@@ -484,7 +484,7 @@ public partial class PatientDetailViewModel : ViewModelBase
     /// </summary>
     private PatientAnamnesis GetAnamnesisFromViewModel()
     {
-        var anamnesis = new PatientAnamnesis
+        return new PatientAnamnesis
         {
             Id = Anamnesis?.Id ?? Guid.NewGuid(),
             PatientId = PatientId ?? Guid.Empty,
@@ -593,7 +593,5 @@ public partial class PatientDetailViewModel : ViewModelBase
             CreatedAt = Anamnesis?.CreatedAt ?? DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow
         };
-
-        return anamnesis;
     }
 }
