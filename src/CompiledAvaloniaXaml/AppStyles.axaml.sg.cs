@@ -26,20 +26,20 @@ namespace CompiledAvaloniaXaml
 
             // Brushes are deferred so each factory runs only on first lookup; the first style that
             // calls FindResource for one of them triggers that build.
-            resources.AddDeferred("PrimaryBrush", _ => StyleResourceFactories.Build_1(serviceProvider));
-            resources.AddDeferred("PrimaryHoverBrush", _ => StyleResourceFactories.Build_2(serviceProvider));
-            resources.AddDeferred("PrimaryActiveBrush", _ => StyleResourceFactories.Build_3(serviceProvider));
-            resources.AddDeferred("BackgroundBrush", _ => StyleResourceFactories.Build_4(serviceProvider));
-            resources.AddDeferred("SidebarBrush", _ => StyleResourceFactories.Build_5(serviceProvider));
-            resources.AddDeferred("CardBrush", _ => StyleResourceFactories.Build_6(serviceProvider));
-            resources.AddDeferred("TextPrimaryBrush", _ => StyleResourceFactories.Build_7(serviceProvider));
-            resources.AddDeferred("TextSecondaryBrush", _ => StyleResourceFactories.Build_8(serviceProvider));
-            resources.AddDeferred("TextMutedBrush", _ => StyleResourceFactories.Build_9(serviceProvider));
-            resources.AddDeferred("BorderBrush", _ => StyleResourceFactories.Build_10(serviceProvider));
-            resources.AddDeferred("ShadowBrush", _ => StyleResourceFactories.Build_11(serviceProvider));
-            resources.AddDeferred("SuccessBrush", _ => StyleResourceFactories.Build_12(serviceProvider));
-            resources.AddDeferred("WarningBrush", _ => StyleResourceFactories.Build_13(serviceProvider));
-            resources.AddDeferred("DangerBrush", _ => StyleResourceFactories.Build_14(serviceProvider));
+            resources.AddDeferred("PrimaryBrush", _ => StyleResourceFactories.BuildPrimaryBrush(serviceProvider));
+            resources.AddDeferred("PrimaryHoverBrush", _ => StyleResourceFactories.BuildPrimaryHoverBrush(serviceProvider));
+            resources.AddDeferred("PrimaryActiveBrush", _ => StyleResourceFactories.BuildPrimaryActiveBrush(serviceProvider));
+            resources.AddDeferred("BackgroundBrush", _ => StyleResourceFactories.BuildBackgroundBrush(serviceProvider));
+            resources.AddDeferred("SidebarBrush", _ => StyleResourceFactories.BuildSidebarBrush(serviceProvider));
+            resources.AddDeferred("CardBrush", _ => StyleResourceFactories.BuildCardBrush(serviceProvider));
+            resources.AddDeferred("TextPrimaryBrush", _ => StyleResourceFactories.BuildTextPrimaryBrush(serviceProvider));
+            resources.AddDeferred("TextSecondaryBrush", _ => StyleResourceFactories.BuildTextSecondaryBrush(serviceProvider));
+            resources.AddDeferred("TextMutedBrush", _ => StyleResourceFactories.BuildTextMutedBrush(serviceProvider));
+            resources.AddDeferred("BorderBrush", _ => StyleResourceFactories.BuildBorderBrush(serviceProvider));
+            resources.AddDeferred("ShadowBrush", _ => StyleResourceFactories.BuildShadowBrush(serviceProvider));
+            resources.AddDeferred("SuccessBrush", _ => StyleResourceFactories.BuildSuccessBrush(serviceProvider));
+            resources.AddDeferred("WarningBrush", _ => StyleResourceFactories.BuildWarningBrush(serviceProvider));
+            resources.AddDeferred("DangerBrush", _ => StyleResourceFactories.BuildDangerBrush(serviceProvider));
 
             // Spacing values are plain doubles for layout properties; matching Thickness entries
             // repeat the same steps for padding and margin.
