@@ -10,18 +10,18 @@ namespace Jalrarix.Views.Settings;
 
 public partial class SettingsWindow : Window
 {
-    private static readonly FuncTemplate<Panel?> ColorSwatchPanelTemplate = new(BuildWrapPanelRoot);
+    private static readonly FuncTemplate<Panel?> ColorSwatchPanelTemplate = new(BuildColorSwatchPanel);
 
     /// <summary>
     /// The template builds a fresh Border per item, so one static instance serves every list.
     /// </summary>
-    private static readonly FuncDataTemplate<object> ColorSwatchTemplate = new((_, _) => BuildBorderContent());
+    private static readonly FuncDataTemplate<object> ColorSwatchTemplate = new((_, _) => BuildColorSwatch());
 
     private static FuncTemplate<Panel?> CreateColorItemsPanel() => ColorSwatchPanelTemplate;
 
     private static FuncDataTemplate<object> CreateColorItemTemplate() => ColorSwatchTemplate;
 
-    private static Panel? BuildWrapPanelRoot()
+    private static Panel? BuildColorSwatchPanel()
     {
         return new WrapPanel
         {
@@ -29,7 +29,7 @@ public partial class SettingsWindow : Window
         };
     }
 
-    private static Control BuildBorderContent()
+    private static Control BuildColorSwatch()
     {
         // Each swatch takes 38 by 38 in layout: 32 plus 3 of margin on each side.
         var swatch = new Border

@@ -17,7 +17,7 @@ namespace Jalrarix.Views.Patients.Sections
     {
         private static partial class ControlBuilders
         {
-            public static object BuildDatePicker(IServiceProvider serviceProvider)
+            public static object BuildSuiviEndDatePicker(IServiceProvider serviceProvider)
             {
                 var datePicker = new DatePicker();
                 // The converter is resolved by resource key while the template is being built; if
@@ -28,7 +28,7 @@ namespace Jalrarix.Views.Patients.Sections
                 return datePicker;
             }
 
-            public static object BuildDetailTextBlock(IServiceProvider serviceProvider)
+            public static object BuildSuiviSpecialtyTextBlock(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock
                 {
@@ -39,7 +39,7 @@ namespace Jalrarix.Views.Patients.Sections
                 return textBlock;
             }
 
-            public static object BuildFollowUpComboBox(IServiceProvider serviceProvider)
+            public static object BuildSuiviSpecialtyComboBox(IServiceProvider serviceProvider)
             {
                 var comboBox = new ComboBox
                 {
@@ -74,7 +74,7 @@ namespace Jalrarix.Views.Patients.Sections
                 return comboBox;
             }
 
-            public static object BuildNoteTextBlock(IServiceProvider serviceProvider)
+            public static object BuildSuiviPractitionerTextBlock(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock
                 {
@@ -85,7 +85,7 @@ namespace Jalrarix.Views.Patients.Sections
                 return textBlock;
             }
 
-            public static object BuildPractitionerTextBox(IServiceProvider serviceProvider)
+            public static object BuildSuiviPractitionerTextBox(IServiceProvider serviceProvider)
             {
                 var textBox = new TextBox
                 {
@@ -107,12 +107,12 @@ namespace Jalrarix.Views.Patients.Sections
                 return textBox;
             }
 
-            public static object BuildDeletePatientButton(IServiceProvider serviceProvider)
+            public static object BuildDeleteSuiviButton(IServiceProvider serviceProvider)
             {
                 return CreateDeleteButton("DeleteSuiviAnterieurCommand");
             }
 
-            public static object BuildDeleteItemButton(IServiceProvider serviceProvider)
+            public static object BuildDeleteAntecedentButton(IServiceProvider serviceProvider)
             {
                 return CreateDeleteButton("DeleteAntecedentMedicalCommand");
             }

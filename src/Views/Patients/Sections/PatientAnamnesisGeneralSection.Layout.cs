@@ -71,15 +71,15 @@ namespace Jalrarix.Views.Patients.Sections
             // columns share the available width.
             var bilansGrid = CreateEditableGrid("BilansAnterieurs", root.OnBilanAnterieurCellEditEnding);
             bilansGrid.Columns.Add(CreateTemplateColumn("Date", new DataGridLength(110), null,
-                ControlBuilders.BuildMonthYearLabel, ControlBuilders.BuildMonthYearPicker, serviceProvider));
+                ControlBuilders.BuildBilanDateTextBlock, ControlBuilders.BuildBilanDatePicker, serviceProvider));
             bilansGrid.Columns.Add(CreateTemplateColumn("Spécialité", new DataGridLength(1, DataGridLengthUnitType.Star), 140,
-                ControlBuilders.BuildTrimmedTextBlock, ControlBuilders.BuildTherapyComboBox, serviceProvider));
+                ControlBuilders.BuildBilanSpecialtyTextBlock, ControlBuilders.BuildBilanSpecialtyComboBox, serviceProvider));
             bilansGrid.Columns.Add(CreateTemplateColumn("Praticien", new DataGridLength(2, DataGridLengthUnitType.Star), 120,
-                ControlBuilders.BuildTrimmedValueTextBlock, ControlBuilders.BuildNoteTextBox, serviceProvider));
+                ControlBuilders.BuildBilanPractitionerTextBlock, ControlBuilders.BuildBilanPractitionerTextBox, serviceProvider));
             // A null editor builder leaves the column with no CellEditingTemplate, so the actions
             // cell only has its display template.
             bilansGrid.Columns.Add(CreateTemplateColumn("Actions", new DataGridLength(100), 100,
-                ControlBuilders.BuildDeleteButton, null, serviceProvider));
+                ControlBuilders.BuildDeleteBilanButton, null, serviceProvider));
             bilansPanel.Children.Add(bilansGrid);
 
             // Suivis antérieurs
@@ -89,18 +89,18 @@ namespace Jalrarix.Views.Patients.Sections
 
             var suivisGrid = CreateEditableGrid("SuivisAnterieurs", root.OnSuiviAnterieurCellEditEnding);
             suivisGrid.Columns.Add(CreateTemplateColumn("Début", new DataGridLength(100), null,
-                ControlBuilders.BuildMonthYearDisplay, ControlBuilders.BuildMonthYearDatePicker, serviceProvider));
+                ControlBuilders.BuildSuiviStartDateTextBlock, ControlBuilders.BuildSuiviStartDatePicker, serviceProvider));
             suivisGrid.Columns.Add(CreateTemplateColumn("Fin", new DataGridLength(100), null,
-                ControlBuilders.BuildMonthYearCaption, ControlBuilders.BuildDatePicker, serviceProvider));
+                ControlBuilders.BuildSuiviEndDateTextBlock, ControlBuilders.BuildSuiviEndDatePicker, serviceProvider));
             // This column has no LostFocus hook. Changes to it go through the grid's
             // CellEditEnding handler.
             suivisGrid.Columns.Add(CreateCheckBoxColumn("Toujours d'actualité ?", "IsOngoing", DataGridLength.Auto, null));
             suivisGrid.Columns.Add(CreateTemplateColumn("Spécialité", new DataGridLength(1, DataGridLengthUnitType.Star), 120,
-                ControlBuilders.BuildDetailTextBlock, ControlBuilders.BuildFollowUpComboBox, serviceProvider));
+                ControlBuilders.BuildSuiviSpecialtyTextBlock, ControlBuilders.BuildSuiviSpecialtyComboBox, serviceProvider));
             suivisGrid.Columns.Add(CreateTemplateColumn("Praticien", new DataGridLength(2, DataGridLengthUnitType.Star), 100,
-                ControlBuilders.BuildNoteTextBlock, ControlBuilders.BuildPractitionerTextBox, serviceProvider));
+                ControlBuilders.BuildSuiviPractitionerTextBlock, ControlBuilders.BuildSuiviPractitionerTextBox, serviceProvider));
             suivisGrid.Columns.Add(CreateTemplateColumn("Actions", new DataGridLength(100), 100,
-                ControlBuilders.BuildDeletePatientButton, null, serviceProvider));
+                ControlBuilders.BuildDeleteSuiviButton, null, serviceProvider));
             suivisPanel.Children.Add(suivisGrid);
 
             // Antécédents médicaux
@@ -120,7 +120,7 @@ namespace Jalrarix.Views.Patients.Sections
             // instead of an automatic width.
             antecedentsGrid.Columns.Add(CreateCheckBoxColumn("Toujours d'actualité ?", "IsOngoing", new DataGridLength(180), 180));
             antecedentsGrid.Columns.Add(CreateTemplateColumn("Actions", new DataGridLength(100), 100,
-                ControlBuilders.BuildDeleteItemButton, null, serviceProvider));
+                ControlBuilders.BuildDeleteAntecedentButton, null, serviceProvider));
             antecedentsPanel.Children.Add(antecedentsGrid);
 
             var antecedentsPreview = CreateNarrativePreview(root, "AntecedentsMedicauxPreview");

@@ -73,19 +73,19 @@ namespace Jalrarix.Views.Patients.Sections {
                         return textBlock;
                     }
 
-                    public static object BuildMonthYearLabel(IServiceProvider serviceProvider) {
+                    public static object BuildBilanDateTextBlock(IServiceProvider serviceProvider) {
                         return CreateMonthYearTextBlock(XamlIlHelpers.GetAssessmentDatePropertyInfo());
                     }
 
-                    public static object BuildMonthYearPicker(IServiceProvider serviceProvider) {
+                    public static object BuildBilanDatePicker(IServiceProvider serviceProvider) {
                         return CreateMonthYearDatePicker(serviceProvider, XamlIlHelpers.GetAssessmentDatePropertyInfo());
                     }
 
-                    public static object BuildTrimmedTextBlock(IServiceProvider serviceProvider) {
+                    public static object BuildBilanSpecialtyTextBlock(IServiceProvider serviceProvider) {
                         return CreateTrimmedTextBlock(XamlIlHelpers.GetBilanSpecialtyPropertyInfo());
                     }
 
-                    public static object BuildTherapyComboBox(IServiceProvider serviceProvider) {
+                    public static object BuildBilanSpecialtyComboBox(IServiceProvider serviceProvider) {
                         // This template must be built with this section as root object. If GetRoot
                         // returns null, the handler subscription below throws.
                         PatientAnamnesisGeneralSection root = GetRoot(serviceProvider);
@@ -110,11 +110,11 @@ namespace Jalrarix.Views.Patients.Sections {
                         return comboBox;
                     }
 
-                    public static object BuildTrimmedValueTextBlock(IServiceProvider serviceProvider) {
+                    public static object BuildBilanPractitionerTextBlock(IServiceProvider serviceProvider) {
                         return CreateTrimmedTextBlock(XamlIlHelpers.GetBilanPractitionerNamePropertyInfo());
                     }
 
-                    public static object BuildNoteTextBox(IServiceProvider serviceProvider) {
+                    public static object BuildBilanPractitionerTextBox(IServiceProvider serviceProvider) {
                         // The same root requirement applies here, because the LostFocus handler
                         // comes from the root.
                         PatientAnamnesisGeneralSection root = GetRoot(serviceProvider);
@@ -128,7 +128,7 @@ namespace Jalrarix.Views.Patients.Sections {
                         return textBox;
                     }
 
-                    public static object BuildDeleteButton(IServiceProvider serviceProvider) {
+                    public static object BuildDeleteBilanButton(IServiceProvider serviceProvider) {
                         Button button = new Button();
                         // The trailing variation selector asks for the emoji form of the glyph.
                         button.Content = "🗑\uFE0F";
@@ -153,15 +153,15 @@ namespace Jalrarix.Views.Patients.Sections {
                         return button;
                     }
 
-                    public static object BuildMonthYearDisplay(IServiceProvider serviceProvider) {
+                    public static object BuildSuiviStartDateTextBlock(IServiceProvider serviceProvider) {
                         return CreateMonthYearTextBlock(XamlIlHelpers.GetStartDatePropertyInfo());
                     }
 
-                    public static object BuildMonthYearDatePicker(IServiceProvider serviceProvider) {
+                    public static object BuildSuiviStartDatePicker(IServiceProvider serviceProvider) {
                         return CreateMonthYearDatePicker(serviceProvider, XamlIlHelpers.GetStartDatePropertyInfo());
                     }
 
-                    public static object BuildMonthYearCaption(IServiceProvider serviceProvider) {
+                    public static object BuildSuiviEndDateTextBlock(IServiceProvider serviceProvider) {
                         return CreateMonthYearTextBlock(XamlIlHelpers.GetEndDatePropertyInfo());
                     }
                 }
