@@ -773,8 +773,8 @@ public partial class PlanningView : UserControl
         if (hour <= dayEnd)
             return topEdge + (hour - dayStart) * _hourHeightNormal;
 
-        double bottomEdge = (dayEnd - dayStart) * _hourHeightNormal;
-        return topEdge + bottomEdge + (hour - dayEnd) * HourHeightCompact;
+        double normalRangeHeight = (dayEnd - dayStart) * _hourHeightNormal;
+        return topEdge + normalRangeHeight + (hour - dayEnd) * HourHeightCompact;
     }
 
     /// <summary>

@@ -233,10 +233,10 @@ public partial class AssessmentDetailWindow : Window
             var activatedTests = authService?.ActivatedTestCodes ?? new List<string>();
 
             // Construire l'URL du dashboard dynamiquement
-            var settings1 = App.GetService<Jalrarix.Core.AppSettings>();
+            var appSettings = App.GetService<Jalrarix.Core.AppSettings>();
             // TrimEnd keeps a single slash before Dashboard/Tests even when the configured base
             // URL ends with '/'.
-            var dashboardUrl = settings1.Api.BaseUrl.TrimEnd('/') + "/Dashboard/Tests";
+            var dashboardUrl = appSettings.Api.BaseUrl.TrimEnd('/') + "/Dashboard/Tests";
             var activationUrl = $"⚠️ Test non validé. Activez-le sur {dashboardUrl}";
 
             // Déterminer si un test est activé
@@ -949,7 +949,7 @@ public partial class AssessmentDetailWindow : Window
             };
 
             // Afficher le dialog de manière asynchrone (non-modal)
-            var progressTask = progressDialog.ShowAsync();
+            _ = progressDialog.ShowAsync();
 
             // Exporter le bilan
             bool success;

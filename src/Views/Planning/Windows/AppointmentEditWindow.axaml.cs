@@ -185,9 +185,7 @@ namespace Jalrarix.Views.Planning.Windows
         // ── Annuler ────────────────────────────────────────────────
         private async void OnCancelClick(object? sender, RoutedEventArgs e)
         {
-            var dataContext = DataContext;
-
-            var vm = dataContext as AppointmentEditViewModel;
+            var vm = DataContext as AppointmentEditViewModel;
 
             if (vm is null)
             {
