@@ -25,9 +25,9 @@ public static class SqlCipherExportFunction
         foreach (var (type, name, sql) in objects)
         {
             // "CREATE TABLE x (...)" becomes "CREATE TABLE target.x (...)".
-            var keyword = sql.IndexOf(type, StringComparison.OrdinalIgnoreCase) + type.Length;
+            var keywordEnd = sql.IndexOf(type, StringComparison.OrdinalIgnoreCase) + type.Length;
             using var command = connection.CreateCommand();
-            command.CommandText = $"{sql[..keyword]} \"{target}\".{sql[keyword..].TrimStart()}";
+            command.CommandText = $"{sql[..keywordEnd]} \"{target}\".{sql[keywordEnd..].TrimStart()}";
             command.ExecuteNonQuery();
             if (type == "table")
             {

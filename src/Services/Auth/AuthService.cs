@@ -501,7 +501,7 @@ public class AuthService : IAuthService
     /// </summary>
     public async Task<DateTime?> GetLastSyncDateAsync()
     {
-        var dateStr = await LoadStoredTokenAsync("last_sync_date");
+        var dateStr = await LoadSettingAsync("last_sync_date");
         if (string.IsNullOrEmpty(dateStr))
         {
             return null;
@@ -760,7 +760,7 @@ public class AuthService : IAuthService
         _logger.LogInformation("✅ Tokens stockés avec succès pour {Email}", email);
     }
 
-    private async Task<string?> LoadStoredTokenAsync(string key)
+    private async Task<string?> LoadSettingAsync(string key)
     {
         if (!_databaseService.IsInitialized)
         {

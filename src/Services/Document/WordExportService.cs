@@ -102,13 +102,13 @@ public class WordExportService : IWordExportService
         }
             
         // ✅ 5. CONCLUSION: Notes d'évaluation et synthèse
-        bool hasContentueToDisplay = !string.IsNullOrWhiteSpace(assessment.Notes) 
+        bool hasContentToDisplay = !string.IsNullOrWhiteSpace(assessment.Notes) 
                                      || !string.IsNullOrWhiteSpace(assessment.DiagnosticDifficulties) 
                                      || !string.IsNullOrWhiteSpace(assessment.DiagnosticResources) 
                                      || !string.IsNullOrWhiteSpace(assessment.DiagnosticObjectives);
         // The conclusion page exists only if at least one of the four fields has non-whitespace
         // text. Each sub-heading is written only alongside its own text.
-        if (hasContentueToDisplay)
+        if (hasContentToDisplay)
         {
             _logger.LogInformation("📝 Ajout de la conclusion du bilan {AssessmentId}", assessmentId);
                 
@@ -304,9 +304,7 @@ private async Task AddBHKSpecificContentAsync(WordDocument document, TestResult 
         var patient = await _patientService.GetByIdAsync(patientId);
 
         // ✅ 2. SECTION "BHK" - SOUS-TITRE
-        var titlebhk = GenerateBHKTitle(testData);
-
-        var heading = document.AddParagraph(titlebhk);
+        var heading = document.AddParagraph(GenerateBHKTitle(testData));
         heading.Bold = true;
         heading.FontSize = 14;
 
@@ -2629,8 +2627,8 @@ private async Task AddBeeryVisualSpecificContentAsync(WordDocument document, Tes
         if (!string.IsNullOrWhiteSpace(testData.InterpretationPraticien))
         {
             document.AddParagraph();
-            var praticeinerHeading = document.AddParagraph("Interprétation du praticien :");
-            praticeinerHeading.Bold = true;
+            var practitionerHeading = document.AddParagraph("Interprétation du praticien :");
+            practitionerHeading.Bold = true;
             document.AddParagraph(testData.InterpretationPraticien);
         }
 

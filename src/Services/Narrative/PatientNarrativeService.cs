@@ -115,9 +115,7 @@ namespace Jalrarix.Services.Narrative
                 }
 
                 // Assembler tous les paragraphes, séparés par des espaces
-                var result = string.Join(" ", paragraphs);
-                
-                return result;
+                return string.Join(" ", paragraphs);
             }
             catch (Exception ex)
             {
@@ -449,8 +447,7 @@ namespace Jalrarix.Services.Narrative
 
                 // Unlike the other history parts, the header is followed by a newline and a
                 // two-space indent, and the sentences share one line.
-                var result = "Antécédents familiaux :\n  " + string.Join(" ", paragraphs);
-                return result;
+                return "Antécédents familiaux :\n  " + string.Join(" ", paragraphs);
             }
             catch (Exception ex)
             {
@@ -516,7 +513,7 @@ namespace Jalrarix.Services.Narrative
                 {
                     string pronoun = GetSubjectPronoun(patient.Gender, capitalize: true);
                     
-                    string crawlText = $"{pronoun} a commencé à marcher vers " +
+                    string walkingText = $"{pronoun} a commencé à marcher vers " +
                         $"{anamnesis.AgeStartedWalking} mois";
                     
                     // Ajouter le mode de crawl si renseigné
@@ -524,10 +521,10 @@ namespace Jalrarix.Services.Narrative
                     {
                         // The crawling mode is lower-cased with the current culture so it reads
                         // naturally inside the parentheses.
-                        crawlText += " (" + anamnesis.CrawlingMode.ToLower() + ")";
+                        walkingText += " (" + anamnesis.CrawlingMode.ToLower() + ")";
                     }
                     
-                    paragraphs.Add(crawlText + ".");
+                    paragraphs.Add(walkingText + ".");
                 }
 
                 // Phrase 3: Propreté de jour (conditionnelle)
@@ -1049,12 +1046,12 @@ namespace Jalrarix.Services.Narrative
                 }
 
                 // 6. UTILISATION DES OUTILS SCOLAIRES
-                var toolNames = await _outilScolaireService.GetByPatientIdAsync(patientId);
+                var outils = await _outilScolaireService.GetByPatientIdAsync(patientId);
                 // Tool names are lower-cased with the invariant culture and blanks are dropped.
                 // When every name is blank the subsection is skipped.
-                if (toolNames != null && toolNames.Any())
+                if (outils != null && outils.Any())
                 {
-                    var mentionedTools = toolNames
+                    var mentionedTools = outils
                         .Select(o => o.ToolName)
                         .Where(n => !string.IsNullOrWhiteSpace(n))
                         .Select(n => n.ToLowerInvariant())
