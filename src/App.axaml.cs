@@ -107,8 +107,7 @@ public class App : Application
             var logger = Services.GetRequiredService<ILogger<App>>();
             logger.LogInformation("🚀 Application initialization started");
             
-            var lifetime = ApplicationLifetime;
-            if (lifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 // Gérer l'arrêt propre de l'application
                 desktop.ShutdownRequested += OnShutdownRequested;

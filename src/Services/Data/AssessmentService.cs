@@ -74,12 +74,10 @@ public class AssessmentService : IAssessmentService
             // A soft-deleted bilan reads as not found and returns null.
             var sql = @"SELECT * FROM Assessment WHERE Id = @Id AND IsDeleted = 0";
 
-            var result = await connection.QuerySingleOrDefaultAsync<Assessment>(
+            return await connection.QuerySingleOrDefaultAsync<Assessment>(
                 sql,
                 new { Id = id.ToString() }
             );
-
-            return result;
         }
         catch (Exception ex)
         {

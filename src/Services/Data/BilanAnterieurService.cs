@@ -49,8 +49,7 @@ namespace Jalrarix.Services.Data
                 var query = "SELECT * FROM BilanAnterieur WHERE Id = @Id";
 
                 // Returns null when no row matches, and throws if more than one does.
-                var result = await connection.QuerySingleOrDefaultAsync<BilanAnterieur>(query, new { Id = id.ToString() });
-                return result;
+                return await connection.QuerySingleOrDefaultAsync<BilanAnterieur>(query, new { Id = id.ToString() });
             }
             catch (Exception ex)
             {

@@ -53,9 +53,7 @@ namespace Jalrarix.Services.Data
                 // A soft-deleted definition yields null, the same as an unknown Id.
                 var query = "SELECT * FROM CustomFieldDefinition WHERE Id = @Id AND IsDeleted = 0";
 
-                var result = await connection.QuerySingleOrDefaultAsync<CustomFieldDefinition>(query, new { Id = id.ToString() });
-
-                return result;
+                return await connection.QuerySingleOrDefaultAsync<CustomFieldDefinition>(query, new { Id = id.ToString() });
             }
             catch (Exception ex)
             {
@@ -210,9 +208,7 @@ namespace Jalrarix.Services.Data
                 // QuerySingleOrDefault throws if two rows share the pair.
                 var query = "SELECT * FROM CustomFieldValue WHERE CustomFieldDefinitionId = @DefinitionId AND PatientId = @PatientId";
 
-                var result = await connection.QuerySingleOrDefaultAsync<CustomFieldValue>(query, new { DefinitionId = customFieldDefinitionId.ToString(), PatientId = patientId.ToString() });
-
-                return result;
+                return await connection.QuerySingleOrDefaultAsync<CustomFieldValue>(query, new { DefinitionId = customFieldDefinitionId.ToString(), PatientId = patientId.ToString() });
             }
             catch (Exception ex)
             {
