@@ -87,7 +87,7 @@ public class App : Application
     /// </summary>
     public override async void OnFrameworkInitializationCompleted()
     {
-        // ✅ CRITIQUE #1 : Enregistrer les gestionnaires d'exceptions globaux
+        // Enregistrer les gestionnaires d'exceptions globaux
         SetupGlobalExceptionHandlers();
 
         try
@@ -636,23 +636,23 @@ public class App : Application
         // Services Patients
         services.AddScoped<IPatientService, PatientService>();
         
-        // Services Relationnels (Lots 1.1, 1.2, 1.3, 1.4, 2.0) ✨ HOMOGÉNÉISATION COMPLÈTE
+        // Services relationnels du patient
         services.AddScoped<IRelationalService<Models.Domain.Fratrie>, FratrieService>();
         services.AddScoped<IRelationalService<Models.Domain.BilanAnterieur>, BilanAnterieurService>();
         services.AddScoped<IRelationalService<Models.Domain.SuiviAnterieur>, SuiviAnterieurService>();
         services.AddScoped<IRelationalService<Models.Domain.AntecedentMedical>, AntecedentMedicalService>();
         services.AddScoped<IRelationalService<Models.Domain.OutilScolaire>, OutilScolaireService>();
         
-        // Services Custom Fields (P1 - Extensibilité)
+        // Services Custom Fields
         services.AddScoped<ICustomFieldService, CustomFieldService>();
         
-        // Services Assessments/Bilans (P0.1 - Workflow refonte)
+        // Services Assessments/Bilans
         services.AddSingleton<IAssessmentService, AssessmentService>();
 
-        // Services Test Results (HOTFIX - Persistance résultats tests)
+        // Services Test Results
         services.AddSingleton<ITestResultService, TestResultService>();
         
-        // Services Export (P0.3 - Remplissage classeur résultats Excel)
+        // Services Export (Word, import/export des données)
         services.AddSingleton<IWordExportService, WordExportService>();
         services.AddSingleton<IImportExportService, ImportExportService>();
 
@@ -660,7 +660,7 @@ public class App : Application
         // QuestPDF est REQUIS pour la génération de factures PDF
         QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
 
-        // Services Planning (P4 - Rendez-vous Calendrier)
+        // Services Planning
         services.AddSingleton<IAppointmentService, AppointmentService>();
         services.AddSingleton<IPlanningSettingsService, PlanningSettingsService>();
 

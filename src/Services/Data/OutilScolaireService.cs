@@ -6,7 +6,7 @@ using Jalrarix.Services.Interfaces;
 namespace Jalrarix.Services.Data
 {
     /// <summary>
-    /// Service pour la gestion des outils scolaires (0.5.0 Revue Critique)
+    /// Service pour la gestion des outils scolaires
     /// </summary>
     public class OutilScolaireService : IRelationalService<OutilScolaire>
     {
