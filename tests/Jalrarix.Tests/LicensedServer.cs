@@ -16,7 +16,14 @@ public static class LicensedServer
     public static bool LicenseActive = true;
     public static DateTime LicenseEndDate = DateTime.UtcNow.AddYears(1);
     public static string[] Tests = [];
-    public static bool Online = true;
+    private static readonly HttpListener Listener = new();
+
+    /// <summary>Offline, the server stops listening: every call is refused, as on an unreachable network.</summary>
+    public static bool Online
+    {
+        get => Listener.IsListening;
+        set { if (value) Listener.Start(); else Listener.Stop(); }
+    }
 
     public static void Reset()
     {
@@ -31,14 +38,15 @@ public static class LicensedServer
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        Listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        Listener.Start();
         _ = Task.Run(async () =>
         {
             while (true)
             {
-                var context = await listener.GetContextAsync();
+                HttpListenerContext context;
+                try { context = await Listener.GetContextAsync(); }
+                catch { await Task.Delay(10); continue; } // hors ligne
                 try { Answer(context); } catch { context.Response.StatusCode = 500; }
                 context.Response.Close();
             }
@@ -49,7 +57,6 @@ public static class LicensedServer
     private static void Answer(HttpListenerContext context)
     {
         var request = context.Request;
-        if (!Online) { context.Response.StatusCode = 503; return; }
         using var reader = new StreamReader(request.InputStream);
         var body = reader.ReadToEnd();
         object? answer = request.Url!.AbsolutePath switch

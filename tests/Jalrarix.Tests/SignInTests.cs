@@ -61,6 +61,25 @@ public class SignInTests
         Assert.Equal(26, refused.SqliteErrorCode);
     }
 
+    [AvaloniaFact]
+    public async Task Offline_sign_in_needs_the_password_of_the_last_online_sign_in()
+    {
+        LicensedServer.Reset();
+        var email = NewEmail();
+        Assert.True((await SignInThroughLoginAsync(email, "motdepasse")).Succeeded);
+        var auth = App.Services!.GetRequiredService<IAuthService>();
+        await auth.LogoutAsync();
+        LicensedServer.Online = false;
+
+        var wrong = await SignInThroughLoginAsync(email, "un-autre-mot");
+        Assert.False(wrong.Succeeded, wrong.Message);
+        Assert.False(auth.IsAuthenticated);
+        Assert.True((await SignInThroughLoginAsync(email, "motdepasse")).Succeeded);
+        Assert.Equal(email, auth.CurrentUser!.Email);
+        await auth.LogoutAsync();
+        LicensedServer.Reset();
+    }
+
     [AvaloniaTheory]
     [InlineData(false, true, 365, "Aucune licence n'est associée à ce compte.")]
     [InlineData(true, false, 365, "La licence de ce compte est inactive.")]

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
@@ -171,6 +173,9 @@ public class AuthService : IAuthService
 
             // Initialiser la session utilisateur (DB + stockage + sync)
             await InitializeUserSessionAsync();
+
+            // Empreinte salée du mot de passe, que la connexion offline vérifie
+            await _secureStorage.StoreAsync("password_hash_" + _currentClaims.UserId.ToString("N"), HashPassword(password, RandomNumberGenerator.GetBytes(16)));
 
             // Succès : réinitialiser le compteur de rate limit
             lock (_rateLimitLock)
@@ -1232,6 +1237,13 @@ public class AuthService : IAuthService
 
             _logger.LogInformation("✅ Tokens chargés depuis ISecureStorage pour {Email}", email);
 
+            // Le mot de passe saisi doit être celui de la dernière connexion en ligne (l'auto-login RememberMe n'en saisit pas)
+            if (password.Length > 0 && !VerifyPassword(password, await _secureStorage.LoadAsync("password_hash_" + userIdKey)))
+            {
+                _logger.LogWarning("⚠️ Mot de passe incorrect pour {Email}", email);
+                return null;
+            }
+
             // Extraire les claims du JWT
             _logger.LogInformation("🔍 Extraction des claims JWT...");
             var claims = _jwtManager.ExtractClaims(accessToken);
@@ -1305,6 +1317,20 @@ public class AuthService : IAuthService
             return null;
         }
     }
+
+    /// <summary>
+    /// Empreinte PBKDF2 (SHA-256) du mot de passe, sous la forme "sel:empreinte" en Base64
+    /// </summary>
+    private static string HashPassword(string password, byte[] salt)
+        => Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32));
+
+    /// <summary>
+    /// Compare en temps constant le mot de passe à l'empreinte stockée ; sans empreinte, refusé
+    /// </summary>
+    private static bool VerifyPassword(string password, string? storedHash)
+        => storedHash != null && CryptographicOperations.FixedTimeEquals(
+            Encoding.UTF8.GetBytes(HashPassword(password, Convert.FromBase64String(storedHash.Split(':')[0]))),
+            Encoding.UTF8.GetBytes(storedHash));
 
     /// <summary>
     /// Valide un format d'email basique côté client
