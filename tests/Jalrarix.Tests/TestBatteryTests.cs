@@ -114,6 +114,8 @@ public class TestBatteryTests
     {
         var (window, assessmentId) = await OpenFromAssessmentAsync("BEERY_VISUAL", SchoolGrade.CE1, DateTime.Today.AddYears(-7).AddMonths(-5));
         var vm = (BeeryVisualTestViewModel)window.DataContext!;
+        vm.RawScore = 15; // entre 14 (4 ans 4 mois) et 16 (5 ans)
+        Assert.Equal((4, 8), (vm.EquivalentAgeYears, vm.EquivalentAgeMonths));
         vm.RawScore = 20;
 
         var data = await SaveAsync<BeeryVisualTestData>(window, assessmentId);
