@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -44,6 +45,11 @@ public class PatientWindowTests
         foreach (var expander in window.GetVisualDescendants().OfType<Expander>().ToList())
             expander.IsExpanded = true;
         Dispatcher.UIThread.RunJobs();
+        // A crawling mode typed into its editable list, not one of the four offered, is kept.
+        window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.IsEditable).GetVisualDescendants().OfType<TextBox>().First().Focus();
+        window.KeyTextInput("Sur les fesses");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Sur les fesses", vm.CrawlingMode);
 
         // Every cell of every list goes through its editor (the general anamnesis ones are built in code).
         var grids = window.GetVisualDescendants().OfType<DataGrid>().ToList();

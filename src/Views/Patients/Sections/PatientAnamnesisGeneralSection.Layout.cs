@@ -153,9 +153,9 @@ namespace Jalrarix.Views.Patients.Sections
             var quatrePattesField = CreateField(developpementGrid, 1, 1);
             quatrePattesField.Children.Add(new TextBlock { Text = "Mode de déplacement à 4 pattes" });
             var quatrePattesComboBox = new ComboBox { IsEditable = true };
-            // Because the combo box is editable, SelectedItem can be typed text that is not one of
-            // the four listed options.
-            quatrePattesComboBox.Bind(ComboBox.SelectedItemProperty, new Binding("CrawlingMode"));
+            // Because the combo box is editable, the text can be typed and need not be one of the
+            // four listed options, so the field is bound to the text rather than the selected item.
+            quatrePattesComboBox.Bind(ComboBox.TextProperty, new Binding("CrawlingMode"));
             AttachLostFocus(root, quatrePattesComboBox);
             quatrePattesComboBox.Items.Add("Bien alterné");
             quatrePattesComboBox.Items.Add("En rampant");
