@@ -109,13 +109,13 @@ public partial class PlanningViewModel : ViewModelBase
             IsLoading = true;
             _logger.LogInformation("Initialisation du PlanningViewModel");
 
+            // Naviguer vers la semaine courante (avant les settings : un échec de leur chargement laisse la navigation possible)
+            NavigateToCurrentWeek();
+
             // Charger les settings pour l'utilisateur courant
             var userId = _authService.CurrentUser?.Id ?? Guid.Empty;
             // With no signed-in user, settings are fetched or created under Guid.Empty.
             Settings = await _planningSettingsService.GetOrCreateAsync(userId);
-
-            // Naviguer vers la semaine courante
-            NavigateToCurrentWeek();
 
             // Charger les RDV de la semaine
             await LoadWeekAsync();

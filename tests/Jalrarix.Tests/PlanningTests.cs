@@ -70,6 +70,20 @@ public class PlanningTests
     }
 
     [AvaloniaFact]
+    public async Task Week_navigation_still_works_when_the_settings_could_not_be_loaded()
+    {
+        var auth = TestSession.Get<IAuthService>();
+        if (auth.IsAuthenticated) await auth.LogoutAsync(); // base fermée : le chargement des réglages échoue
+        var planning = TestSession.Get<PlanningViewModel>();
+        await planning.InitializeAsync();
+        Assert.NotNull(planning.ErrorMessage);
+
+        await planning.PreviousWeekCommand.ExecuteAsync(null);
+
+        Assert.Equal(Monday.AddDays(-7), planning.CurrentWeekStart);
+    }
+
+    [AvaloniaFact]
     public async Task Edit_keeps_the_change()
     {
         await TestSession.SignInAsync();
